@@ -1,0 +1,4 @@
+namespace BrideZo.App.Design;
+
+/// <summary>Keyboard-cap text color mode.</summary>
+public enum KeyCapStyle { Plain, OnBrand }
