@@ -296,7 +296,7 @@ public sealed class EditorDocument : ObservableObject
         // text.
         updated.TextExtraSize = new SizeD(System.Math.Max(0, extra.Width),
                                           System.Math.Max(0, extra.Height));
-        updated.RefreshTextFrame(preserveSize: true);
+        updated.RefreshTextFrame(keepingCenter: true);
         ApplyCoalesced("extra-" + id, Loc.L("글자 상자 크기"), s => s.Annotations[index] = updated);
     }
 

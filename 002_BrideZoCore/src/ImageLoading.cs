@@ -13,6 +13,9 @@ using SkiaSharp;
 
 namespace BrideZo.Core;
 
+/// <summary>A decoded image: Bgra8888/Premul pixels, image pixels per screen point, and its name.</summary>
+public sealed record LoadedImage(SKBitmap Image, double Scale, string Name);
+
 public static class ImageLoading {
     /// <summary>
     /// The resolution that maps to scale 1; ScaleFor divides the stored DPI by it.

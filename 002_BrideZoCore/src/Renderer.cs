@@ -71,8 +71,8 @@ public static class Renderer
         // 1200×900 draws at scale 3. The Width > 0 check keeps the division defined.
         if (state.Ratio.PixelSize is { } size && canvasRect.Width > 0)
         {
-            width = size.w; height = size.h;
-            scale = size.w / canvasRect.Width;
+            width = size.Width; height = size.Height;
+            scale = size.Width / canvasRect.Width;
             opaque = true; // flatten over white
         }
 
@@ -322,13 +322,13 @@ public static class Renderer
                 StrokeWidth = (float)(a.OutlineWidth * 2), StrokeJoin = SKStrokeJoin.Round, IsAntialias = true,
             };
             // Stroke-only outline outside the glyph fill, not translating shifted copies.
-            layout.Draw(canvas, left, top, outlinePaint, skipBackgrounds: true);
+            layout.Draw(canvas, left, top, outlinePaint, skipEmoji: true);
         }
         // With glyphs hidden, the background and outline have already been drawn and only the
         // glyph fill is skipped.
         if (!drawGlyphs) return;
         using var glyphs = FillPaint(a.StrokeColor);
-        layout.Draw(canvas, left, top, glyphs, skipBackgrounds: false);
+        layout.Draw(canvas, left, top, glyphs, skipEmoji: false);
     }
 
     /// <summary>Draw an emoji string into <paramref name="rect"/>: each cluster is laid out in its own 200-unit cell, shrunk to fit it,

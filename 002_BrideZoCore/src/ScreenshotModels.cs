@@ -1,23 +1,8 @@
 /*
- * Enumerations the editor works with: the selected tool, what an annotation draws, how a blur
+ * Enumerations the editor works with: what an annotation draws, how a blur
  * censors, the crop and annotation handles, and the progress of a text scan.
  */
 namespace BrideZo.Core;
-
-/// <summary>Every tool the editor knows: hand, shapes, text, censors, crop, and read text.</summary>
-public enum Tool
-{
-    Select,
-    Rectangle,
-    FilledRectangle,
-    Ellipse,
-    Polygon,
-    Arrow,
-    Text,
-    Blur,
-    Crop,
-    CopyText
-}
 
 /// <summary>What an annotation draws: primitives, then the two censoring styles.</summary>
 public enum AnnotationKind

@@ -38,7 +38,7 @@ public sealed record ToolStyle
     /// </summary>
     public double FontSize { get; init; } = FontSizeLevels[1];
     public bool Bold { get; init; } = true;
-    public BlurStyle BlurStyle { get; init; } = BlurStyle.Pixelated;
+    public BlurStyle BlurStyle { get; init; } = BlurStyle.Pixelate;
 
     /// <summary>
     /// Kept in display scale and multiplied by unit on Apply, the same as the sizes.
@@ -58,7 +58,7 @@ public sealed record ToolStyle
 
     /// <summary>The working styling with the next size level for the kind, or null for kinds
     /// without size levels. Text cycles the text levels, everything else the line width levels.</summary>
-    public ToolStyle CycleSize(AnnotationKind kind) => kind switch
+    public ToolStyle? CycleSize(AnnotationKind kind) => kind switch
     {
         AnnotationKind.Text =>
             this with { FontSize = NextLevel(FontSize, FontSizeLevels) },
@@ -164,7 +164,7 @@ public sealed record ToolStyle
                 annotation.StrokeColor = StrokeColor;
                 annotation.FontSize = FontSize * unit;
                 annotation.Bold = Bold;
-                annotation.RefreshTextFrame(keepCenter: false);
+                annotation.RefreshTextFrame(keepingCenter: false);
                 break;
             case AnnotationKind.Blur:
                 annotation.CornerRadius = CornerRadius * unit;
@@ -225,7 +225,7 @@ public sealed record ToolStyle
                 {
                     annotation.FontSize = FontSize * unit;
                     annotation.Bold = Bold;
-                    annotation.RefreshTextFrame(keepCenter: false);
+                    annotation.RefreshTextFrame(keepingCenter: false);
                 }
                 break;
             case AnnotationKind.Blur:
