@@ -38,7 +38,7 @@ namespace BrideZo
             }
         }
 
-        public BitmapImage GetBitImage(int? width, int? height)
+        public BitmapImage GetBitImage(int? width = null, int? height = null)
         {
             return this.baseHolder.GetBitImage(width, height);
         }
