@@ -347,6 +347,43 @@ public sealed class EditorDocument : ObservableObject
         Add(annotation);
     }
 
+    /// <summary>Covers every face as the cover says, all in one undo step.</summary>
+    public void Cover(IReadOnlyList<RectD> faces, FaceCover cover)
+    {
+        var picks = cover is FaceCover.RandomStickers random ? FaceCover.RandomPicks(faces.Count, random.Pool) : null;
+        var annotations = new List<Annotation>();
+        for (int i = 0; i < faces.Count; i++)
+        {
+            var face = faces[i];
+            Annotation annotation;
+            switch (cover)
+            {
+                case FaceCover.Blur blur:
+                    annotation = MakeAnnotation(AnnotationKind.Blur);
+                    annotation.BlurStyle = blur.Style;
+                    annotation.Frame = face;
+                    break;
+                case FaceCover.Sticker sticker:
+                    annotation = FaceCover.StickerAnnotation(sticker.Source, face);
+                    break;
+                case FaceCover.RandomStickers when i < picks!.Count:
+                    annotation = FaceCover.StickerAnnotation(picks[i], face);
+                    break;
+                case FaceCover.RandomStickers:
+                    continue; // an empty pool has nothing to place
+                default:
+                    annotation = MakeAnnotation(AnnotationKind.Ellipse);
+                    annotation.FillColor = Style.FillColor;
+                    annotation.LineWidth = 0;
+                    annotation.Frame = face;
+                    break;
+            }
+            annotations.Add(annotation);
+        }
+        if (annotations.Count == 0) return;
+        Perform(Loc.L("얼굴 가리기"), s => s.Annotations.AddRange(annotations));
+    }
+
     public void DeleteSelected()
     {
         if (Selection is not { } id) return;

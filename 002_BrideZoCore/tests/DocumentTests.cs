@@ -172,3 +172,47 @@ public class DocumentTests
         Assert.Null(doc.Style.CycleSize(AnnotationKind.Blur));
     }
 }
+
+public class FaceCoverTests
+{
+    static readonly RectD[] Faces = [new(10, 10, 20, 20), new(100, 40, 30, 30)];
+
+    [Fact]
+    public void Each_cover_kind_covers_every_face_in_one_undo_step()
+    {
+        var blue = StickerSource.Image(new StickerImage(TestImages.Solid(10, 10, SKColors.Blue), "blue"));
+        (FaceCover Cover, AnnotationKind Kind)[] covers =
+        [
+            (FaceCover.FilledEllipse, AnnotationKind.Ellipse),
+            (new FaceCover.Blur(BlurStyle.Pixelate), AnnotationKind.Blur),
+            (new FaceCover.Sticker(blue), AnnotationKind.Sticker),
+            (new FaceCover.RandomStickers([StickerSource.Emoji("😀"), StickerSource.Emoji("🐶")]), AnnotationKind.Sticker),
+        ];
+        foreach (var (cover, kind) in covers)
+        {
+            var doc = new EditorDocument(TestImages.Loaded(200, 100));
+            doc.Cover(Faces, cover);
+            Assert.Equal(2, doc.State.Annotations.Count);
+            Assert.All(doc.State.Annotations, a => Assert.Equal(kind, a.Kind));
+            Assert.Equal(Faces[1].Center, doc.State.Annotations[1].Center);
+            doc.UndoManager.Undo();
+            Assert.Empty(doc.State.Annotations);
+            Assert.False(doc.UndoManager.CanUndo);
+        }
+    }
+
+    [Fact]
+    public void Filled_ellipse_and_blur_take_the_face_box_and_an_empty_pool_adds_nothing()
+    {
+        var doc = new EditorDocument(TestImages.Loaded(200, 100));
+        doc.Cover(Faces, FaceCover.FilledEllipse);
+        Assert.Equal(Faces[0], doc.State.Annotations[0].Frame);
+        Assert.NotNull(doc.State.Annotations[0].FillColor);
+        doc.Cover(Faces, new FaceCover.Blur(BlurStyle.Gaussian));
+        Assert.Equal(BlurStyle.Gaussian, doc.State.Annotations[3].BlurStyle);
+
+        var empty = new EditorDocument(TestImages.Loaded(200, 100));
+        empty.Cover(Faces, new FaceCover.RandomStickers([]));
+        Assert.False(empty.UndoManager.CanUndo);
+    }
+}

@@ -39,7 +39,7 @@ public static class WindowEnumerator
         List<IntPtr> handles = [];
         Native.EnumWindows((hWnd, _) =>
         {
-            _ = Native.GetWindowThreadProcessId(hWnd, out uint pid);
+            Native.GetWindowThreadProcessId(hWnd, out uint pid);
             if (pid == own)
             {
                 handles.Add(hWnd);

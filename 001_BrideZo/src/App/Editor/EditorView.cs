@@ -33,7 +33,7 @@ public partial class EditorView : UserControl
     /// group of its own.
     /// </summary>
     static readonly Tool[] NumberedTools =
-        [Tool.Arrow, Tool.Circle, Tool.Pen, Tool.Text, Tool.Highlight, Tool.Shadow, Tool.Rectangle, Tool.Pixelate, Tool.Sticker];
+        [Tool.Text, Tool.Arrow, Tool.Blur, Tool.Rectangle, Tool.FilledRectangle, Tool.Ellipse, Tool.Polygon, Tool.Crop, Tool.CopyText];
 
     readonly EditorDocument _doc;
     readonly Action _onSave, _onCopy;
@@ -56,7 +56,7 @@ public partial class EditorView : UserControl
     /// </summary>
     readonly Grid _bannerHost = new() { IsHitTestVisible = true, VerticalAlignment = VerticalAlignment.Stretch };
     /// <summary>
-    /// Started when a scan reaches Done; its tick sets _foundDismissed, which hides the found
+    /// Started when a scan reaches Found; its tick sets _foundDismissed, which hides the found
     /// banner from then on.
     /// </summary>
     readonly System.Windows.Threading.DispatcherTimer _foundTimer = new() { Interval = TimeSpan.FromSeconds(12) };
@@ -183,10 +183,10 @@ public partial class EditorView : UserControl
         SyncToolbar();
         if (e.PropertyName == nameof(EditorDocument.TextScan))
         {
-            // Restarting on each TextScan change measures the 12 seconds from the latest Done
+            // Restarting on each TextScan change measures the 12 seconds from the latest Found
             // state; any other state cancels the countdown.
             _foundTimer.Stop();
-            if (_doc.TextScan.State == TextScanState.Done) _foundTimer.Start();
+            if (_doc.TextScan.State == TextScanState.Found) _foundTimer.Start();
             UpdateBanner();
         }
         else if (e.PropertyName == nameof(EditorDocument.CopiedText))
@@ -209,12 +209,12 @@ public partial class EditorView : UserControl
     void UpdateBanner()
     {
         (string Kind, string Text, int Count)? key = null;
-        // The copied banner wins while the notice is visible with text. Example: a Done scan of
+        // The copied banner wins while the notice is visible with text. Example: a Found scan of
         // 340 characters gives ("found", "", 340); copying "abc" then gives ("copied", "abc", 0)
         // and replaces it.
         if (_doc.CopiedText is { } copied && _doc.CopiedNoticeVisible)
             key = ("copied", copied, 0);
-        else if (_doc.TextScan.State == TextScanState.Done && !_foundDismissed)
+        else if (_doc.TextScan.State == TextScanState.Found && !_foundDismissed)
             key = ("found", "", _doc.TextScan.CharacterCount);
         // Nullable tuple equality compares all three fields, so an unchanged key leaves the
         // current banner and its fade untouched, while a new count or text counts as a change.

@@ -324,14 +324,14 @@ public sealed class EditorWindowController
     private static bool PutOnClipboard(string text) => ClipboardImage.WriteText(text);
 
     /// <summary>
-    /// Switches to the Move tool first, then reads the current image before awaiting, so detection
+    /// Switches to the Select tool first, then reads the current image before awaiting, so detection
     /// works on the image as it was when the command ran. Detection runs on a worker thread, and
     /// after the await, covering and messages continue on the window's thread. Finding zero faces
     /// shows guidance and leaves the document unchanged.
     /// </summary>
     public async void CoverFaces(FaceCover cover)
     {
-        Doc.Tool = Tool.Move;
+        Doc.Tool = Tool.Select;
         var image = Doc.State.Image;
         try
         {

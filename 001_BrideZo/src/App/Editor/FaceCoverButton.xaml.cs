@@ -120,8 +120,8 @@ public partial class FaceCoverButton : UserControl
             Placement = PlacementMode.Bottom,
         };
         menu.Items.Add(Item(Loc.L("얼굴을 채운 타원으로 가리기"), () => _onCover(FaceCover.FilledEllipse)));
-        menu.Items.Add(Item(Loc.L("얼굴 블러"), () => _onCover(new FaceCover.Blur(BlurStyle.Blur))));
-        menu.Items.Add(Item(Loc.L("얼굴 모자이크"), () => _onCover(new FaceCover.Blur(BlurStyle.Mosaic))));
+        menu.Items.Add(Item(Loc.L("얼굴 블러"), () => _onCover(new FaceCover.Blur(BlurStyle.Gaussian))));
+        menu.Items.Add(Item(Loc.L("얼굴 모자이크"), () => _onCover(new FaceCover.Blur(BlurStyle.Pixelate))));
         menu.Items.Add(new Separator());
         // The emoji pool is turned into a new list of sticker sources on each click.
         menu.Items.Add(Item(Loc.L("랜덤 스티커로 가리기"),

@@ -118,7 +118,7 @@ public partial class InspectorView
             rows.Add(new DesignCard
             {
                 Content = Ui.Text(Loc.L("도구를 고르거나 캔버스의 항목을 클릭하세요."), 13,
-                    weight: FontWeights.Normal, brush: "Zc.Brush.SecondaryInk", wrap: true),
+                    weight: FontWeights.Normal, brushKey: "Zc.Brush.SecondaryInk", wrap: true),
             });
 
         // Order and delete buttons appear only when something is selected. The canvas section is
@@ -560,8 +560,8 @@ public partial class InspectorView
                     {
                         new(Loc.L("가우시안"), _doc.Style.BlurStyle == BlurStyle.Gaussian,
                             () => _doc.Style = _doc.Style with { BlurStyle = BlurStyle.Gaussian }),
-                        new(Loc.L("모자이크"), _doc.Style.BlurStyle == BlurStyle.Mosaic,
-                            () => _doc.Style = _doc.Style with { BlurStyle = BlurStyle.Mosaic }),
+                        new(Loc.L("모자이크"), _doc.Style.BlurStyle == BlurStyle.Pixelate,
+                            () => _doc.Style = _doc.Style with { BlurStyle = BlurStyle.Pixelate }),
                     }),
                     Px(Loc.L("강도"), s => s.BlurAmount, (s, v) => s with { BlurAmount = v }, 2, 60),
                     Px(Loc.L("모서리 둥글기"), s => s.CornerRadius, (s, v) => s with { CornerRadius = v }, 0, 200),

@@ -317,7 +317,7 @@ public partial class SettingsWindow : ThemedWindow
         var initial = _settings.SaveDirectory;
         // A folder that was deleted is not used as the start location; the dialog falls back to
         // its own default.
-        if (initial != null && Directory.Exists(initial))
+        if (initial != null && System.IO.Directory.Exists(initial))
         {
             dialog.InitialDirectory = initial;
         }

@@ -174,20 +174,20 @@ public partial class SupportWindow : ThemedWindow
         try
         {
             // Malformed addresses fail locally without a request, and any exception from the check
-            // counts as Unreachable.
+            // counts as Unavailable.
             result = DonorCheck.IsPlausibleEmail(email)
                 ? await DonorCheck.CheckAsync(email)
-                : SupporterCheckResult.Invalid;
+                : SupporterCheckResult.InvalidEmail;
         }
         catch (Exception)
         {
-            result = SupporterCheckResult.Unreachable;
+            result = SupporterCheckResult.Unavailable;
         }
 
         _checking = false;
         switch (result)
         {
-            case SupporterCheckResult.Verified:
+            case SupporterCheckResult.Supporter:
                 _reminder.MarkSupporter();
                 _verified = true;
                 _remaining = 0;
@@ -202,11 +202,11 @@ public partial class SupportWindow : ThemedWindow
                 _message = Loc.L("후원이 확인되었습니다. 감사합니다 ☕");
                 _messageIsError = false;
                 break;
-            case SupporterCheckResult.NotFound:
+            case SupporterCheckResult.NotSupporter:
                 _message = Loc.L("이 이메일의 후원 내역을 찾지 못했습니다. BMC에서 후원할 때 쓴 이메일인지 확인해 주세요. 방금 후원했다면 잠시 뒤 다시 시도하세요.");
                 _messageIsError = true;
                 break;
-            case SupporterCheckResult.Invalid:
+            case SupporterCheckResult.InvalidEmail:
                 _message = Loc.L("이메일 형식을 확인해 주세요.");
                 _messageIsError = true;
                 break;
@@ -214,7 +214,7 @@ public partial class SupportWindow : ThemedWindow
                 _message = Loc.L("시도가 너무 많습니다. 잠시 후 다시 해 주세요.");
                 _messageIsError = true;
                 break;
-            // Unreachable and any other result share this message.
+            // Unavailable and any other result share this message.
             default:
                 _message = Loc.L("후원 확인 서버에 연결하지 못했습니다. 네트워크를 확인한 뒤 다시 시도해 주세요.");
                 _messageIsError = true;
