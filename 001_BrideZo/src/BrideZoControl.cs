@@ -1022,13 +1022,15 @@ namespace BrideZo
 			xmlSetting.AppendLine("<imagesPath>images/</imagesPath>");
 			xmlSetting.AppendLine("<images>");
 
-			// Numbering counts only selected images, so it stays 01, 02, ... with no gaps. This
-			// matches the frame files only if the caller passes the same selected-only count to
-			// GenerateResizedImage.
+			// Numbering counts only selected images, so it stays 01, 02, ... with no gaps. The
+			// workers write the frames from the start image on, then the ones before it, so the
+			// numbers follow that order and each image's hotspots land on its own frame.
+			List<ImageHolder> selected = Images.Where(i => i.IsSelected).ToList();
+			int start = selected.IndexOf(MainImage);
+			if (start > 0) selected = selected.Skip(start).Concat(selected.Take(start)).ToList();
 			int imageCounter = 1;
-			foreach (ImageHolder image in Images)
+			foreach (ImageHolder image in selected)
 			{
-				if (image.IsSelected)
 				{
 					xmlSetting.AppendLine(("<image src=\"" + imageCounter.ToString("D2") + ".jpg\" >"));
 					if (HotspotsConfigured)

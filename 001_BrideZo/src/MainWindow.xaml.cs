@@ -128,7 +128,7 @@ namespace BrideZo
                         if (zcfg != null)
                         {
                             // Set the config ...
-                            if (!string.IsNullOrWhiteSpace(zcfg.OutputDirectory)) txtOutputDir.Text = zcfg.OutputDirectory;
+                            if (!string.IsNullOrWhiteSpace(zcfg.OutputDirectory)) txtOutputDir.Text = ZControl.OutputDirectory = zcfg.OutputDirectory;
                             ZControl.Watermark = zcfg.Watermark;
                             ZControl.OutputSize = zcfg.OutputSize;
                             // Speeds other than the five preset values fall back to Normal.
@@ -963,6 +963,8 @@ namespace BrideZo
                 {
                     if (h.Enabled)
                     {
+                        // Saved hotspots were placed at the saved output size.
+                        if (!ZControl.HotspotsConfigured) ZControl.HotspotsConfiguredSize = ZControl.OutputSize;
                         ZControl.HotspotsConfigured = true;
                         break;
                     }
@@ -1148,6 +1150,15 @@ namespace BrideZo
             btnProcessImages.IsEnabled = true;
             lblMessage.Text = "Images Processed";
             this.Refresh();
+
+            // The embed code: an iframe of the viewer's size showing the output's rotator.html,
+            // for a page that sits beside the output folder.
+            if (chkCopyEmbed.IsChecked == true)
+            {
+                System.Windows.Clipboard.SetText("<iframe src=\"" + Uri.EscapeDataString(new DirectoryInfo(ZControl.OutputDirectory).Name) + "/rotator.html\" width=\""
+                    + (ZControl.cropRight - ZControl.cropLeft + 16) + "\" height=\"" + (ZControl.cropBottom - ZControl.cropTop + 16)
+                    + "\" frameborder=\"0\" scrolling=\"no\"></iframe>");
+            }
 
             // Check and see if we need to open the folder ...
             if (ZPSettings.OpenFolderAfterWork)
@@ -1515,7 +1526,7 @@ namespace BrideZo
             // Upload the image in a default way ...
             foreach (DirectoryInfo folder in folders)
             {
-                if (folder.Name == "Images")
+                if (folder.Name == "images")
                 {
                     // Create the directory ...
                     FtpWebRequest imgDirRequest = (FtpWebRequest)FtpWebRequest.Create(fullServerPath + ftpSettings.Path + "/BrideZo/products/" + targetFolder + "/" + folder.Name);
@@ -1548,8 +1559,8 @@ namespace BrideZo
         }
         internal void FTPUploadAllInFolder(DirectoryInfo folder, string uploadPath, NetworkCredential ftpCredentials)
         {
-            // Ignore Images
-            if (folder.Name != "Images")
+            // Ignore images
+            if (folder.Name != "images")
             {
                 // Create the directory ...
                 FtpWebRequest dirRequest = (FtpWebRequest)FtpWebRequest.Create(uploadPath);
@@ -1590,6 +1601,7 @@ namespace BrideZo
             // This handler runs only after the upload worker finishes; an exception there still
             // arrives here through e.Error.
             SetMessage("All Files Uploaded");
+            waitWindow.Close();
             btnLoadPreview.IsEnabled = true;
             bdrFullOverlay.Visibility = Visibility.Hidden;
         }

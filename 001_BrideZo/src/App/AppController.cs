@@ -59,8 +59,8 @@ public sealed class AppController : IDisposable
     {
         var dialog = new Microsoft.Win32.OpenFileDialog
         {
-            Filter = Loc.L("이미지") + "|*.png;*.jpg;*.jpeg;*.gif;*.bmp;*.webp",
             Multiselect = true,
+            Filter = "Images|*.png;*.jpg;*.jpeg;*.gif;*.bmp;*.tif;*.tiff;*.webp;*.heic|All|*.*",
         };
         if (dialog.ShowDialog() == true) OpenPaths(dialog.FileNames);
     }

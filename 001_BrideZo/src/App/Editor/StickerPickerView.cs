@@ -106,7 +106,7 @@ public sealed class StickerPickerView : UserControl
     {
         var dialog = new Microsoft.Win32.OpenFileDialog
         {
-            Filter = Loc.L("이미지") + "|*.png;*.jpg;*.jpeg;*.gif;*.bmp;*.webp",
+            Filter = "Images|*.png;*.jpg;*.jpeg;*.gif;*.bmp;*.webp",
             Multiselect = true,
         };
         if (dialog.ShowDialog() != true) return;
