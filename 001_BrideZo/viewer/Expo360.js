@@ -10,20 +10,9 @@
 (function ($) {
     "use strict";
 
-    function text(node, name, fallback) {
-        var found = node.children(name).first();
-        return found.length ? $.trim(found.text()) : fallback;
-    }
-    function number(node, name, fallback) {
-        var value = parseFloat(text(node, name, ""));
-        return isNaN(value) ? fallback : value;
-    }
+    // The settings readers are shared with the toolbar in buttons.js, which loads first.
+    var text = Expo360Buttons.value, number = Expo360Buttons.number, rgba = Expo360Buttons.rgba;
     function flag(node, name) { return text(node, name, "false").toLowerCase() === "true"; }
-    function rgba(color, alpha) {
-        var hex = (color || "#000000").replace("#", "");
-        return "rgba(" + parseInt(hex.substr(0, 2), 16) + "," + parseInt(hex.substr(2, 2), 16) + "," +
-            parseInt(hex.substr(4, 2), 16) + "," + alpha + ")";
-    }
     // The program's speed steps, as frame delays in milliseconds (the same as its animated GIF).
     var DELAYS = { "1.8": 100, "1.9": 80, "2": 60, "2.0": 60, "2.1": 40, "2.2": 20 };
 

@@ -79,5 +79,5 @@ var Expo360Buttons = (function ($) {
         return { update: update };
     }
 
-    return { panel: panel };
+    return { panel: panel, value: value, number: number, rgba: rgba };
 })(jQuery);
