@@ -1,5 +1,6 @@
 namespace BrideZo.Core.Tests;
 
+[Collection("Loc")]
 public class DocumentTests
 {
     static SKBitmap Render(EditorDocument doc) => doc.RenderFinalImage()!;

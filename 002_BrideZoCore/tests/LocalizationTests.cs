@@ -1,5 +1,6 @@
 namespace BrideZo.Core.Tests;
 
+[Collection("Loc")]
 public class LocalizationTests
 {
     [Fact]
@@ -38,5 +39,32 @@ public class LocalizationTests
         Assert.Equal(AppLanguage.ZhHans, AppLanguage.ResolvedSystem(["zh-Hans-CN"]));
         Assert.Equal(AppLanguage.Fr, AppLanguage.ResolvedSystem(["fr-CA", "ko"]));
         Assert.Equal(AppLanguage.En, AppLanguage.ResolvedSystem(["xx"]));
+    }
+
+    [Fact]
+    public void Every_table_parses_and_keeps_the_placeholders_of_its_keys()
+    {
+        var placeholder = new System.Text.RegularExpressions.Regex(@"%(?:\d+\$)?(?:lld|ld|d|@)");
+        string Shape(string text) => string.Join(" ", placeholder.Matches(text).Select(m => m.Value).Order());
+        foreach (var language in AppLanguage.Supported.Where(l => l != AppLanguage.Ko))
+        {
+            var table = Loc.LoadTable(language.Code);
+            Assert.True(table.Count > 150, language.Code);
+            Assert.All(table, entry => Assert.Equal(Shape(entry.Key), Shape(entry.Value)));
+        }
+    }
+
+    [Fact]
+    public void Initialize_switches_the_texts_to_the_chosen_language()
+    {
+        try
+        {
+            Loc.Initialize(AppLanguage.En);
+            Assert.Equal("Quit brideZo", Loc.L("brideZo 종료"));
+            Assert.Equal("Export size: 3 × 4 px", Loc.L("내보내기 크기: %lld × %lld px", 3, 4));
+            Loc.Initialize(AppLanguage.Fr);
+            Assert.Equal("Sélection", Tool.Select.Title());
+        }
+        finally { Loc.Initialize(AppLanguage.Ko); }
     }
 }
