@@ -160,6 +160,50 @@ public class DocumentTests
     }
 
     [Fact]
+    public void A_drawn_shape_is_one_undo_step_and_a_dropped_one_leaves_nothing()
+    {
+        var doc = new EditorDocument(TestImages.Loaded());
+        doc.Tool = Tool.Polygon;
+        var polygon = doc.MakeAnnotation(AnnotationKind.Polygon);
+        polygon.Points = [new PointD(10, 10)];
+        doc.BeginInteraction();
+        doc.AddTransient(polygon);
+        doc.Modify(polygon.Id, a => a.Points.Add(new PointD(50, 10)));
+        doc.Modify(polygon.Id, a => a.Points.Add(new PointD(30, 40)));
+        doc.EndInteraction("add");
+        Assert.Equal(3, doc.State.Annotations.Single().Points.Count);
+        doc.UndoManager.Undo();
+        Assert.Empty(doc.State.Annotations);
+        Assert.False(doc.UndoManager.CanUndo);
+
+        var click = doc.MakeAnnotation(AnnotationKind.Rectangle);
+        doc.BeginInteraction();
+        doc.AddTransient(click);
+        doc.RemoveTransient(click.Id);
+        doc.CancelInteraction();
+        Assert.Empty(doc.State.Annotations);
+        Assert.Null(doc.Selection);
+        Assert.False(doc.UndoManager.CanUndo);
+    }
+
+    [Fact]
+    public void Drawing_tools_drop_the_selection_and_creation_after_a_selection_restores_the_tool_defaults()
+    {
+        var doc = new EditorDocument(TestImages.Loaded());
+        var outline = doc.MakeAnnotation(AnnotationKind.Rectangle);
+        outline.LineWidth = 8;
+        doc.Add(outline);
+        doc.Tool = Tool.Select;
+        Assert.Equal(outline.Id, doc.Selection);
+        doc.Tool = Tool.FilledRectangle;
+        Assert.Null(doc.Selection);
+        doc.Select(outline.Id);
+        Assert.Equal((false, 8.0), (doc.Style.FillEnabled, doc.Style.LineWidth));
+        doc.PrepareForCreation();
+        Assert.Equal((true, 0.0), (doc.Style.FillEnabled, doc.Style.LineWidth));
+    }
+
+    [Fact]
     public void Filled_rectangle_tool_fills_without_outline_and_size_cycles_only_for_sized_kinds()
     {
         var doc = new EditorDocument(TestImages.Loaded());
