@@ -86,8 +86,11 @@ public sealed class AppController : IDisposable
 
     public void ShowSettings()
     {
-        settingsWindow ??= new SettingsWindow(CaptureSettings.Shared, hotKeys, SupportReminder.Shared, () => ShowSupport(0));
-        settingsWindow.Closed += (_, _) => settingsWindow = null;
+        if (settingsWindow is null)
+        {
+            settingsWindow = new SettingsWindow(CaptureSettings.Shared, hotKeys, SupportReminder.Shared, () => ShowSupport(0));
+            settingsWindow.Closed += (_, _) => settingsWindow = null;
+        }
         Bring(settingsWindow);
     }
 
