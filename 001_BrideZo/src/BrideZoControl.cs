@@ -831,6 +831,7 @@ namespace BrideZo
 					"<!DOCTYPE html>" +
 					"<html>" +
 					"<head>" +
+					"<meta http-equiv=\"X-UA-Compatible\" content=\"IE=edge\">" +
 					"<LINK REL=StyleSheet HREF=\"Internal.css\" TYPE=\"text/css\" MEDIA=screen>" +
 					"<script type=\"text/javascript\" src=\"js/libraries/jquery.js\"></script>" +
 					"<script type=\"text/javascript\" src=\"js/libraries/jquery.mobile.vmouse.js\"></script>" +

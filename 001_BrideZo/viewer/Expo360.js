@@ -30,7 +30,16 @@
         var self = this;
         $.ajax({ url: options.xml, dataType: "xml", cache: false })
             .done(function (xml) { self.setup($(xml).find("ProductViewer").first()); })
-            .fail(function () { self.where.text("settings.xml could not be read."); });
+            .fail(function () {
+                // The program's own preview runs in Internet Explorer, whose XMLHttpRequest can't
+                // read a local file; its XML DOM can.
+                if ("ActiveXObject" in window) {
+                    var local = new window.ActiveXObject("Microsoft.XMLDOM");
+                    local.async = false;
+                    if (local.load(options.xml)) return self.setup($($.parseXML(local.xml)).find("ProductViewer").first());
+                }
+                self.where.text("settings.xml could not be read.");
+            });
     }
 
     Expo360.prototype.setup = function (root) {
