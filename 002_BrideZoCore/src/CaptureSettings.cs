@@ -68,6 +68,10 @@ public static class FileNaming
         var safe = string.Concat(name.Select(c => invalid.Contains(c) || c is '/' or '\\' or ':' ? '-' : c)).Trim();
         return (safe.Length == 0 ? "brideZo" : safe) + "." + extension;
     }
+
+    /// <summary>The name of a new capture, stamped with the time: "brideZo 2026-12-18 10.45.00".</summary>
+    public static string CaptureName(DateTime now) =>
+        "brideZo " + now.ToString("yyyy-MM-dd HH.mm.ss", System.Globalization.CultureInfo.InvariantCulture);
 }
 
 public sealed class CaptureSettings : ObservableObject
@@ -127,7 +131,7 @@ public sealed class CaptureSettings : ObservableObject
     {
         if (!SettingsFile.GetBool(root, "autoSave") || UsableSaveDirectory is not { } dir) return null;
         if (Exporter.Encode(image, ExportFormat.Png, pixelScale) is not { } data) return null;
-        var stem = "brideZo " + DateTime.Now.ToString("yyyy-MM-dd HH.mm.ss", System.Globalization.CultureInfo.InvariantCulture);
+        var stem = FileNaming.CaptureName(DateTime.Now);
         var target = Path.Combine(dir, FileNaming.SaveFileName(stem, "png"));
         for (int n = 2; File.Exists(target); n++) target = Path.Combine(dir, FileNaming.SaveFileName($"{stem} ({n})", "png"));
         try { SettingsFile.WriteAllBytes(target, data); return target; }
