@@ -1044,8 +1044,7 @@ namespace BrideZo
 								xmlSetting.AppendLine("<button_id>1</button_id>");
 								xmlSetting.AppendLine("<x>" + hotspot.X.ToString() + "</x>");
 								xmlSetting.AppendLine("<y>" + hotspot.Y.ToString() + "</y>");
-								// Tooltip text is written as is, without XML escaping.
-								xmlSetting.AppendLine("<tooltip>" + hotspot.HotspotText + "</tooltip>");
+								xmlSetting.AppendLine("<tooltip>" + System.Security.SecurityElement.Escape(hotspot.HotspotText) + "</tooltip>");
 								xmlSetting.AppendLine("</hotspot>");
 							}
 						}

@@ -130,7 +130,7 @@ namespace BrideZo
                             // Set the config ...
                             if (!string.IsNullOrWhiteSpace(zcfg.OutputDirectory)) txtOutputDir.Text = ZControl.OutputDirectory = zcfg.OutputDirectory;
                             ZControl.Watermark = zcfg.Watermark;
-                            ZControl.OutputSize = zcfg.OutputSize;
+                            txtCustomSize.Text = (ZControl.OutputSize = zcfg.OutputSize).ToString();
                             // Speeds other than the five preset values fall back to Normal.
                             if (zcfg.RotateSpeed == 1.8) ddlRotateSpeed.SelectedIndex = 0;
                             else if (zcfg.RotateSpeed == 1.9) ddlRotateSpeed.SelectedIndex = 1;
@@ -278,10 +278,12 @@ namespace BrideZo
         // File loading has finished ...
         private void loaderworker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-            // Reset the Image aspect (if we need to)...
+            // Reset the Image aspect (if we need to); checking a radio rereads the size box, so
+            // the size loaded with the source is kept aside ...
+            int outputSize = ZControl.OutputSize;
             if (ZControl.LandscapeImage) rdoLandscape.IsChecked = true;
             else rdoPortrait.IsChecked = true;
-            txtCustomSize.Text = ZControl.OutputSize.ToString();
+            txtCustomSize.Text = outputSize.ToString();
 
             // Sort images ...
             ZControl.Images = ZControl.Images.OrderBy(i => i.Index).ToList();
@@ -1390,6 +1392,7 @@ namespace BrideZo
 
                     // All tests passed.  Now get folder for upload ...
                     ReadCurrentSettings();
+                    ReadImageControlSettings(true);
                     if (string.IsNullOrWhiteSpace(ZControl.SourceDirectory))
                     {
                         System.Windows.MessageBox.Show("You must select a Source Directory.", "Error", MessageBoxButton.OK, MessageBoxImage.Warning);
