@@ -72,7 +72,7 @@ public sealed class StickerLibrary : ObservableObject
         "Stickers");
 
     /// <summary>
-    /// Id is made when a file is first listed and kept by Reload while the file stays. Remove matches on it.
+    /// Id is a fresh Guid on every load, so it is not stable across Reload. Remove matches on it.
     /// </summary>
     public sealed record Item(Guid Id, StickerImage Sticker, string Path);
 
@@ -126,13 +126,10 @@ public sealed class StickerLibrary : ObservableObject
         foreach (var file in files.OrderByDescending(f => f.Created))
         {
             var path = file.Path;
-            // Files that ImageLoading.Load can't read return null and are left out silently. A
-            // file already listed keeps its ids, so a sticker held from before still equals its item.
+            // Files that ImageLoading.Load can't read return null and are left out silently.
             if (ImageLoading.Load(path) is { } image)
             {
-                var known = items.FirstOrDefault(i => i.Path == path);
-                loaded.Add(new Item(known?.Id ?? Guid.NewGuid(),
-                    new StickerImage(known?.Sticker.Id ?? Guid.NewGuid(), image.Image, image.Name), path));
+                loaded.Add(new Item(Guid.NewGuid(), new StickerImage(image.Image, image.Name), path));
             }
         }
 

@@ -60,18 +60,6 @@ public class PersistenceTests
     }
 
     [Fact]
-    public void A_sticker_held_from_before_a_reload_is_still_recorded_as_recent()
-    {
-        using var dir = new TempDir();
-        var library = new StickerLibrary(dir.File("stickers"));
-        var held = library.Add(TestImages.Solid(8, 8, SKColors.Blue), "held")!;
-        library.Reload();
-        var recents = new StickerRecents(dir.File("recents.json"));
-        recents.Record(StickerSource.Image(held), library);
-        Assert.Equal(held, Assert.Single(recents.Recents(library)).Source.AsImage);
-    }
-
-    [Fact]
     public void Sticker_thumbnail_letterboxes_into_a_square()
     {
         using var thumb = StickerRenderer.RenderThumbnail(

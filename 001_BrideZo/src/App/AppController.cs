@@ -28,8 +28,9 @@ public sealed class AppController : IDisposable
         Current = this;
         hotKeys = new HotKeyCenter(CaptureSettings.Shared, OnHotKey);
         trayIcon = new TrayIcon(this, hotKeys);
-        // The reminder shows once a launch, when a week has passed without support.
-        if (SupportReminder.Shared.CountdownSeconds() is { } seconds) ShowSupport(seconds);
+        // The reminder shows once a launch, when a week has passed without support, but not in a
+        // start at sign-in, which opens no window.
+        if (!LoginItem.LaunchedAtLogin && SupportReminder.Shared.CountdownSeconds() is { } seconds) ShowSupport(seconds);
     }
 
     private void OnHotKey(HotKeyAction action)
