@@ -58,12 +58,7 @@ public sealed class AppController : IDisposable
 
     public void OpenFile()
     {
-        var dialog = new Microsoft.Win32.OpenFileDialog
-        {
-            Multiselect = true,
-            Filter = "Images|*.png;*.jpg;*.jpeg;*.gif;*.bmp;*.tif;*.tiff;*.webp;*.heic|All|*.*",
-        };
-        if (dialog.ShowDialog() == true) OpenPaths(dialog.FileNames);
+        if (EditorWindowController.AskForImages(null) is { } paths) OpenPaths(paths);
     }
 
     public void OpenPaths(IReadOnlyList<string> paths)

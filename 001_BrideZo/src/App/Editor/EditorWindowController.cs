@@ -125,19 +125,24 @@ public sealed class EditorWindowController
 
     private void OpenFiles()
     {
+        // Selected paths go to the same callback that handles files dropped on the window.
+        if (AskForImages(_window) is { } paths) _onOpenPaths(paths);
+    }
+
+    /// <summary>The image open dialog, over the owner when there is one; the tray's Open File uses it too.</summary>
+    internal static string[]? AskForImages(Window? owner)
+    {
         var dlg = new Microsoft.Win32.OpenFileDialog
         {
             Multiselect = true,
             Filter = "Images|*.png;*.jpg;*.jpeg;*.gif;*.bmp;*.tif;*.tiff;*.webp;*.heic|All|*.*",
         };
         // A cancelled dialog returns false or null, and either way nothing is opened.
-        if (dlg.ShowDialog(_window) != true)
+        if (dlg.ShowDialog(owner) != true)
         {
-            return;
+            return null;
         }
-
-        // Selected paths go to the same callback that handles files dropped on the window.
-        _onOpenPaths(dlg.FileNames);
+        return dlg.FileNames;
     }
 
     public void Save()

@@ -6,7 +6,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using System.Windows.Media.Imaging;
 using BrideZo.App.Design;
 using BrideZo.Core;
 
@@ -20,10 +19,7 @@ public static class StickerThumbs
     public static ImageSource Of(StickerSource source, int pixelSize)
     {
         using var bitmap = StickerRenderer.RenderThumbnail(source, pixelSize);
-        var image = BitmapSource.Create(bitmap.Width, bitmap.Height, 96, 96, PixelFormats.Pbgra32, null,
-            bitmap.Bytes, bitmap.RowBytes);
-        image.Freeze();
-        return image;
+        return Ui.ToWpf(bitmap);
     }
 }
 

@@ -3,14 +3,17 @@
  * themed pieces the editor panels are made of. Text and buttons take their brushes and styles by
  * resource reference, so a theme change recolours them without rebuilding. Stacks and rows only
  * place children and set margins or alignment. Bind attaches a control property to the Value
- * property of a source object, which is the shape Bound<T> exposes.
+ * property of a source object, which is the shape Bound<T> exposes. ToWpf also copies a Skia
+ * bitmap into a WPF image.
  */
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Media;
+using System.Windows.Media.Imaging;
 using System.Windows.Shapes;
 using BrideZo.Core;
+using SkiaSharp;
 
 namespace BrideZo.App.Editor;
 
@@ -36,6 +39,15 @@ internal static class Ui
     /// Math.Round's default to-even mode turns 127.5 into 128.
     /// </summary>
     private static byte Byte(double v) => (byte)Math.Clamp((int)Math.Round(v * 255), 0, 255);
+
+    /// <summary>A frozen WPF copy of a Bgra8888/Premul bitmap, at one pixel per DIP.</summary>
+    public static BitmapSource ToWpf(SKBitmap bitmap)
+    {
+        var image = BitmapSource.Create(bitmap.Width, bitmap.Height, 96, 96, PixelFormats.Pbgra32, null,
+            bitmap.GetPixels(), bitmap.ByteCount, bitmap.RowBytes);
+        image.Freeze();
+        return image;
+    }
 
     // ---- tokenized label chrome ----------------------------------------------------
 
