@@ -120,7 +120,7 @@ public sealed class EditorDocument : ObservableObject
     {
         // Rendering and encoding both finish before any file is touched, so a failure in either
         // leaves the destination as it was.
-        var image = RenderFinalImage()
+        using var image = RenderFinalImage()
             ?? throw new System.IO.IOException("Failed to render image.");
         // The format comes only from the path's extension, so "shot.JPEG" encodes as JPEG and
         // "shot.bmp" encodes as PNG.

@@ -189,6 +189,10 @@ public static class TextLayout
             if (code == 0x200D || code is 0xFE0E or 0xFE0F)
             {
                 // Joiners and selectors ride along inside the emoji cluster.
+                if (current is { Emoji: true })
+                {
+                    builder.Append(runes[i].ToString());
+                }
                 continue;
             }
             // LF and tab never arrive here, since Build already split on LF and expanded tabs;
@@ -198,8 +202,8 @@ public static class TextLayout
                 // Control characters draw nothing; no face is asked for one.
                 continue;
             }
-            // The lookahead still sees a following U+FE0F, even though that rune is skipped later
-            // and never appended to the run text.
+            // The lookahead sees a following U+FE0F, which then joins the run text only inside
+            // an emoji run.
             var isEmoji = EmojiRendering.IsEmoji(
                 code, i + 1 < runes.Count && runes[i + 1].Value == 0xFE0F);
             var typeface = isEmoji

@@ -103,8 +103,8 @@ public sealed class UndoManager
             // to redo.
             IsUndoing = false;
         }
-        // The redo entry takes on this action's name when it has none.
-        if (redoStack.Count > 0 && redoStack[^1].Name.Length == 0)
+        // The reversal this undo registered takes on its name when it has none.
+        if (lastRegistered != null && redoStack.Count > 0 && redoStack[^1].Name.Length == 0)
         {
             redoStack[^1].Name = entry.Name;
         }
@@ -131,7 +131,7 @@ public sealed class UndoManager
         }
         // This mirrors Undo: an unnamed reversal registered during the redo takes the redone
         // entry's name.
-        if (undoStack.Count > 0 && undoStack[^1].Name.Length == 0)
+        if (lastRegistered != null && undoStack.Count > 0 && undoStack[^1].Name.Length == 0)
         {
             undoStack[^1].Name = entry.Name;
         }
