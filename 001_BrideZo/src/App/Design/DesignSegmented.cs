@@ -140,9 +140,9 @@ namespace BrideZo.App.Design
                 // Ignores a release that did not start with a press on this segment.
                 if (!pressed) return;
                 pressed = false;
-                // Read before the capture is released. The action runs only when this reports the
-                // pointer over the segment.
-                var inside = root.IsMouseOver;
+                // Hit-tested at the release point, since IsMouseOver stays true while the capture
+                // is held. The action runs only when the pointer is released over the segment.
+                var inside = root.InputHitTest(e.GetPosition(root)) != null;
                 root.ReleaseMouseCapture();
                 e.Handled = true;
                 if (inside) item.Action();

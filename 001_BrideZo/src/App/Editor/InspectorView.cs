@@ -161,6 +161,7 @@ public partial class InspectorView
 
         var amount = BoundFactory.Double(() => _doc.Padding.Amount,
             v => _doc.SetPadding(_doc.Padding with { Amount = v }));
+        _refresh.Add(amount.Refresh);
         // The thickness range scales with Unit, for example 0–160 px when Unit is 2. The slider is
         // disabled while the border is off.
         var slider = Slider(Loc.L("두께"), amount, 0, 80 * _doc.Unit, "{0:0} px", () => _doc.Padding.Enabled);

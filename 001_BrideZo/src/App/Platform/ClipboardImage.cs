@@ -227,10 +227,10 @@ namespace BrideZo.App.Platform
 
             // Rows are padded to a multiple of 4 bytes: a 24-bit row 3 pixels wide holds 9 bytes
             // of colour but takes (72 + 31) / 32 * 4 = 12.
-            var rowBytes = (width * bitCount + 31) / 32 * 4;
+            var rowBytes = ((long)width * bitCount + 31) / 32 * 4;
             // Checked in long, so a truncated block returns null instead of reading past the
             // array.
-            if (pixelOffset + (long)rowBytes * height > dib.Length) return null;
+            if (pixelOffset + rowBytes * height > dib.Length) return null;
             var info = new SKImageInfo(width, height, SKColorType.Bgra8888, SKAlphaType.Premul);
             var bitmap = new SKBitmap(info);
             var target = (byte*)bitmap.GetPixels();
