@@ -123,13 +123,13 @@ namespace BrideZo
                     string[] writeValues = GetValuesForDevice();
                     foreach (string value in writeValues)
                     {
+                        // Clears leftover input before each value is written, so the line checked
+                        // is read after the value just written.
+                        serPort.DiscardInBuffer();
                         serPort.Write(value);
                         do
                         {
                             Thread.Sleep(1000);
-                            // Clears leftover input before each read, so the line checked is read
-                            // after the value just written.
-                            serPort.DiscardInBuffer();
                             readFlag = serPort.ReadLine();
                         }
                         while (!readFlag.StartsWith("Serial Listner"));

@@ -95,6 +95,11 @@ namespace BrideZo
             
             Settings.COMport = selectedPort;
             if (!CheckCurrentPort()) return;
+            if (new[] { txtStepsPerRev, txtFramesPerRev, txtStepsPerFrame, txtFocusDelay, txtShutterDelay, txtExposureDelay, txtFlashDelay, txtStepDelay }.Any(box => !Int32.TryParse(box.Text, out _)))
+            {
+                MessageBox.Show("Every value must be a whole number.", "Error", MessageBoxButton.OK, MessageBoxImage.Warning);
+                return;
+            }
 
             IsSending = true;
 
@@ -129,6 +134,12 @@ namespace BrideZo
         void sendingWorker_RunWorkerCompleted(object sender, System.ComponentModel.RunWorkerCompletedEventArgs e)
         {
             WaitWindow.Close();
+            if (e.Error != null)
+            {
+                IsSending = false;
+                MessageBox.Show("The settings could not be sent to the device.\r\n\r\n" + e.Error.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Warning);
+                return;
+            }
             MessageBox.Show("Settings sent to device.", "Success", MessageBoxButton.OK, MessageBoxImage.Information);
             IsSending = false;
             this.Close();
@@ -168,7 +179,7 @@ namespace BrideZo
 
         private bool IsTextNumeric(string text)
         {
-            System.Text.RegularExpressions.Regex regex = new System.Text.RegularExpressions.Regex("\\d+");
+            System.Text.RegularExpressions.Regex regex = new System.Text.RegularExpressions.Regex("^\\d+$");
             return !regex.IsMatch(text);
         }
     }

@@ -86,12 +86,11 @@ namespace BrideZo
             // Loads frame 0's hotspot state now that the detail and cursor controls exist.
             // ChangeFrame skips that part while hsDetails is empty.
             ChangeFrame(currentFrame);
-            // These handlers apply to every Control in the application, and the true argument
-            // means they also receive keys already handled, such as typing in a text box. F4/F5 on
-            // key down and F8/F9 on key up step frames. Handlers are never removed, so each load
-            // adds another set.
-            EventManager.RegisterClassHandler(typeof(Control), Control.KeyDownEvent, new KeyEventHandler(KeyPress), true);
-            EventManager.RegisterClassHandler(typeof(Control), Control.KeyUpEvent, new KeyEventHandler(KeyPress2), true);
+            // These handlers sit on this window, so a key press reaches them once and they go with
+            // the window. The true argument means they also receive keys already handled, such as
+            // typing in a text box. F4/F5 on key down and F8/F9 on key up step frames.
+            AddHandler(Control.KeyDownEvent, new KeyEventHandler(KeyPress), true);
+            AddHandler(Control.KeyUpEvent, new KeyEventHandler(KeyPress2), true);
         }
 
         /// <summary>
@@ -165,12 +164,12 @@ namespace BrideZo
             if (tmpImg.Width > tmpImg.Height)
             {
                 width = targetSize;
-                height = targetSize * (int)(tmpImg.Height / tmpImg.Width);
+                height = (int)(targetSize * (tmpImg.Height / tmpImg.Width));
             }
             else
             {
                 height = targetSize;
-                width = targetSize * (int)(tmpImg.Width / tmpImg.Height);
+                width = (int)(targetSize * (tmpImg.Width / tmpImg.Height));
             }
 
             tmpImg = img.GetBitImage(width, height);
@@ -195,12 +194,12 @@ namespace BrideZo
             if (tmpImg.Width > tmpImg.Height)
             {
                 width = targetSize;
-                height = targetSize * (int)(tmpImg.Height / tmpImg.Width);
+                height = (int)(targetSize * (tmpImg.Height / tmpImg.Width));
             }
             else
             {
                 height = targetSize;
-                width = targetSize * (int)(tmpImg.Width / tmpImg.Height);
+                width = (int)(targetSize * (tmpImg.Width / tmpImg.Height));
             }
 
             tmpImg = img.GetBitImage(width, height);
