@@ -272,6 +272,9 @@ namespace BrideZo
 						imageHold.chkSelector.IsEnabled = true;
 					}
 
+					// The previous pair is disposed so the old temp file is released.
+					PreviewImageOriginal?.Dispose();
+					PreviewImageDisplay?.Dispose();
 					PreviewImageOriginal = new Bitmap(_mainImage.UriSource.LocalPath);
 					PreviewImageDisplay = (Bitmap)PreviewImageOriginal.Clone();
 				}
@@ -306,6 +309,7 @@ namespace BrideZo
 		{
 			if (PreviewImageOriginal != null)
 			{
+				PreviewImageDisplay?.Dispose();
 				PreviewImageDisplay = ProcessImage(PreviewImageOriginal, true);
 			}
 		}
@@ -319,7 +323,7 @@ namespace BrideZo
 		/// </summary>
 		private Bitmap ProcessImage(Bitmap image, bool tempMode)
 		{
-			Bitmap outputImage = (Bitmap)image.Clone();
+			using Bitmap outputImage = (Bitmap)image.Clone();
 
 			// Brightness, Contrast and RGB Color
 			if ((Brightness != 0) || (Contrast != 0) || (Red != 0) || (Green != 0) || (Blue != 0) || (Gamma != 1.0))
@@ -456,7 +460,7 @@ namespace BrideZo
 			}
 
 			Bitmap tmpBitmap = new Bitmap(TargetWidth, TargetHeight);
-			Graphics tmpGphx = Graphics.FromImage(tmpBitmap);
+			using Graphics tmpGphx = Graphics.FromImage(tmpBitmap);
 			tmpGphx.DrawImage(outputImage, 0, 0, TargetWidth, TargetHeight);
 
 			return tmpBitmap;
@@ -671,12 +675,15 @@ namespace BrideZo
 					thumbDir = OutputDirectory;
 				}
 
-				// Always processed at full OutputSize (tempMode false), so the crop rectangle,
-				// which is in full-size output pixels, lines up even when previewing.
-				preImg = ProcessImage(oriImg, false);
-				CroppedBitmap cPreImg = new CroppedBitmap(Imaging.CreateBitmapSourceFromHBitmap(preImg.GetHbitmap(),
+				// Processed at the same size as the frames, so the crop rectangle, which is in
+				// preview pixels in tempMode and in full-size output pixels otherwise, lines up.
+				preImg = ProcessImage(oriImg, tempMode);
+				IntPtr preHandle = preImg.GetHbitmap();
+				CroppedBitmap cPreImg = new CroppedBitmap(Imaging.CreateBitmapSourceFromHBitmap(preHandle,
 				IntPtr.Zero, System.Windows.Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions()),
 				new System.Windows.Int32Rect(cropLeft, cropTop, cropRight - cropLeft, cropBottom - cropTop));
+				// The bitmap source holds its own copy, so the GDI handle is freed at once.
+				DeleteObject(preHandle);
 
 				float scale = 1;
 				int maxWidth = 0;
@@ -743,9 +750,11 @@ namespace BrideZo
 			// The crop is applied after ProcessImage has resized the frame, so
 			// cropLeft..cropBottom must be in output-pixel coordinates. A rectangle outside the
 			// processed image makes CroppedBitmap throw.
-			CroppedBitmap cOutputImage = new CroppedBitmap(Imaging.CreateBitmapSourceFromHBitmap(outputImage.GetHbitmap(),
+			IntPtr outputHandle = outputImage.GetHbitmap();
+			CroppedBitmap cOutputImage = new CroppedBitmap(Imaging.CreateBitmapSourceFromHBitmap(outputHandle,
 				IntPtr.Zero, System.Windows.Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions()),
 				new System.Windows.Int32Rect(cropLeft, cropTop, cropRight - cropLeft, cropBottom - cropTop));
+			DeleteObject(outputHandle);
 
 			// Frames are named by their two-digit count, for example 01.jpg and 02.jpg. The
 			// settings file lists the same names, and EmitGif sorts them numerically.
@@ -766,6 +775,9 @@ namespace BrideZo
 				if (stream != null) stream.Dispose();
 			}
 		}
+
+		[System.Runtime.InteropServices.DllImport("gdi32.dll")]
+		private static extern bool DeleteObject(IntPtr hObject);
 
 		private void WatermarkImage(Bitmap imageToMark)
 		{
@@ -905,7 +917,7 @@ namespace BrideZo
 			xmlSetting.AppendLine("<zoomSpeed>0.2</zoomSpeed>");
 			xmlSetting.AppendLine("<zoomEase>10</zoomEase>");
 			xmlSetting.AppendLine("<autoplay>" + Autoplay.ToString().ToLower() + "</autoplay>");
-			xmlSetting.AppendLine("<autoplaySpeed>" + RotateSpeed.ToString().ToLower() + "</autoplaySpeed>");
+			xmlSetting.AppendLine("<autoplaySpeed>" + RotateSpeed.ToString(System.Globalization.CultureInfo.InvariantCulture) + "</autoplaySpeed>");
 			xmlSetting.AppendLine("<continuous_mode>" + NormalRepeat.ToString().ToLower() + "</continuous_mode>");
 			xmlSetting.AppendLine("<reverse>" + Reverse.ToString().ToLower() + "</reverse>");
 			xmlSetting.AppendLine("<controls>");
@@ -1111,7 +1123,7 @@ namespace BrideZo
 				normalDirPath = OutputDirectory;
 			}
 
-			FileStream fs = new FileStream(normalDirPath + "\\Project.gif", FileMode.Create);
+			using FileStream fs = new FileStream(normalDirPath + "\\Project.gif", FileMode.Create);
 
 			AnimatedGifEncoder e = new AnimatedGifEncoder();
 			e.Start(fs);
@@ -1136,14 +1148,14 @@ namespace BrideZo
 
 			DirectoryInfo di = new DirectoryInfo(normalSrcPath);
 
-			// File names without an extension must parse as integers, for example 01.jpg becomes
-			// 1. Any non-numeric name in the folder makes Parse throw.
-			FileInfo[] oriInfo = di.GetFiles().OrderBy(i => Int32.Parse(i.Name.TrimEnd(i.Extension.ToCharArray()))).ToArray();
+			// File names without an extension sort as integers, for example 01.jpg becomes 1. A
+			// non-numeric name, such as an imported source's, sorts as 0 and keeps its folder order.
+			FileInfo[] oriInfo = di.GetFiles().OrderBy(i => Int32.TryParse(i.Name.TrimEnd(i.Extension.ToCharArray()), out int number) ? number : 0).ToArray();
 			if (Reverse) oriInfo = oriInfo.Reverse().ToArray();
 
 			foreach (var item in oriInfo)
 			{
-				e.AddFrame(System.Drawing.Image.FromFile(item.FullName));
+				using (var frame = System.Drawing.Image.FromFile(item.FullName)) e.AddFrame(frame);
 			}
 
 			// Without continuous repeat the frames are played forward and then backward, so the
@@ -1153,7 +1165,7 @@ namespace BrideZo
 				oriInfo = oriInfo.Reverse().ToArray();
 				foreach (var item in oriInfo)
 				{
-					e.AddFrame(System.Drawing.Image.FromFile(item.FullName));
+					using (var frame = System.Drawing.Image.FromFile(item.FullName)) e.AddFrame(frame);
 				}
 			}
 
@@ -1196,7 +1208,7 @@ namespace BrideZo
 					int tmpOutputSize = OutputSize;
 					// This image is only used to derive TargetWidth and TargetHeight, which the
 					// scaling below does not read.
-					Bitmap oriImg = (Bitmap)System.Drawing.Image.FromFile(TempSourceDirectory + "\\" + img.Name);
+					using Bitmap oriImg = (Bitmap)System.Drawing.Image.FromFile(TempSourceDirectory + "\\" + img.Name);
 
 					int TargetWidth;
 					int TargetHeight;

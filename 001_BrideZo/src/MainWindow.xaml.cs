@@ -278,6 +278,22 @@ namespace BrideZo
         // File loading has finished ...
         private void loaderworker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
+            // A file that fails to load stops the loader; the partial list is dropped as if the
+            // folder held no images.
+            if (e.Error != null)
+            {
+                ZControl.Images.Clear();
+                lblNoImages.Visibility = Visibility.Visible;
+                lblNoImages.Text = "Images Could Not Be Loaded";
+                btnProcessImages.IsEnabled = false;
+                btnLoadPreview.IsEnabled = false;
+                btnSaveSettings.IsEnabled = false;
+                ReloadPreviewImage();
+                waitWindow.Close();
+                bdrFullOverlay.Visibility = Visibility.Hidden;
+                System.Windows.MessageBox.Show("The images could not be loaded.\r\n\r\n" + e.Error.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Warning);
+                return;
+            }
             // Reset the Image aspect (if we need to); checking a radio rereads the size box, so
             // the size loaded with the source is kept aside ...
             int outputSize = ZControl.OutputSize;
@@ -362,7 +378,9 @@ namespace BrideZo
             ImageHolder image = (ImageHolder)btn.CommandParameter;
             SetSelectedImageBorder(btn);
             // Each click opens a fresh bitmap from the temp copy, not from the original source
-            // file.
+            // file, and disposes the previous pair so its temp file is released.
+            ZControl.PreviewImageOriginal?.Dispose();
+            ZControl.PreviewImageDisplay?.Dispose();
             ZControl.PreviewImageOriginal = new System.Drawing.Bitmap(image.UriSource.LocalPath);
             ZControl.PreviewImageDisplay = (System.Drawing.Bitmap)ZControl.PreviewImageOriginal.Clone();
             ReloadPreviewImage();
@@ -815,8 +833,8 @@ namespace BrideZo
         // Force only numeric allowed in a text box
         private void ForceNumericInput(object sender, TextCompositionEventArgs e)
         {
-            // Handled = true discards the typed text. IsTextNumeric returns true when the text
-            // contains no digit run, so a keystroke gets through only when it contains a digit.
+            // Handled = true discards the typed text. IsTextNumeric returns true when the text is
+            // not a whole number, so a keystroke gets through only when it is a digit.
             e.Handled = IsTextNumeric(e.Text);
         }
         private void ForceNumericPasting(object sender, DataObjectPastingEventArgs e)
@@ -824,7 +842,7 @@ namespace BrideZo
             if (e.DataObject.GetDataPresent(typeof(String)))
             {
                 String text = (String)e.DataObject.GetData(typeof(String));
-                // A paste is cancelled when the text contains no digit, or when the clipboard
+                // A paste is cancelled when the text is not a whole number, or when the clipboard
                 // holds no string at all.
                 if (IsTextNumeric(text))
                 {
@@ -838,9 +856,9 @@ namespace BrideZo
         }
         private bool IsTextNumeric(string text)
         {
-            System.Text.RegularExpressions.Regex reg = new System.Text.RegularExpressions.Regex("\\d+");
-            // The pattern is not anchored, so any string containing at least one digit counts as
-            // acceptable input.
+            System.Text.RegularExpressions.Regex reg = new System.Text.RegularExpressions.Regex("^-?\\d+$");
+            // The pattern is anchored, so only a whole number, with an optional leading minus for
+            // the pasted values of the signed boxes, counts as acceptable input.
             return !reg.IsMatch(text);
         }
 
@@ -893,7 +911,7 @@ namespace BrideZo
         }
         private bool IsGammaNumeric(string text)
         {
-            System.Text.RegularExpressions.Regex reg = new System.Text.RegularExpressions.Regex("\\d*\\.?\\d*");
+            System.Text.RegularExpressions.Regex reg = new System.Text.RegularExpressions.Regex("^\\d*\\.?\\d*$");
             return !reg.IsMatch(text);
         }
 
@@ -1141,6 +1159,14 @@ namespace BrideZo
         }
         private void imageworker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
+            if (e.Error != null)
+            {
+                pgbProcessImages.Visibility = Visibility.Collapsed;
+                btnProcessImages.IsEnabled = true;
+                lblMessage.Text = "Images Not Processed";
+                System.Windows.MessageBox.Show("The images could not be processed.\r\n\r\n" + e.Error.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Warning);
+                return;
+            }
             // Finish the rotator stuff ...
             ZControl.EmitDHTML(false);
             // The DHTML is emitted and copied only after every frame exists, since this handler
@@ -1275,6 +1301,15 @@ namespace BrideZo
         }
         private void previewWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
+            if (e.Error != null)
+            {
+                pgbPreview.Visibility = Visibility.Collapsed;
+                btnLoadPreview.IsEnabled = true;
+                ShowImageControls();
+                lblMessage.Text = "Preview Not Loaded";
+                System.Windows.MessageBox.Show("The preview could not be loaded.\r\n\r\n" + e.Error.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Warning);
+                return;
+            }
             // The crop overlay is hidden while the rotator shows. LoadPreview makes it visible
             // again when the preview is stopped.
             if (_cropper != null) _cropper.Visibility = Visibility.Collapsed;
@@ -1466,6 +1501,7 @@ namespace BrideZo
             WebResponse folderResponse = folderRequest.GetResponse();
             StreamReader sr = new StreamReader(folderResponse.GetResponseStream());
             string[] directoryResults = sr.ReadToEnd().Split(new string[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
+            folderResponse.Close();
 
             // Now delete the files first and wheck directories ...
             foreach (string fileName in directoryResults)
@@ -1501,6 +1537,12 @@ namespace BrideZo
         }
         private void uImageWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
+            // A rendering error ends the upload before any transfer starts.
+            if (e.Error != null)
+            {
+                imageUploader_RunWorkerCompleted(sender, e);
+                return;
+            }
             // Finish the rotator stuff ...
             ZControl.EmitDHTML(true);
             ZControl.CopyDHTML(true);
@@ -1601,12 +1643,13 @@ namespace BrideZo
         }
         private void imageUploader_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-            // This handler runs only after the upload worker finishes; an exception there still
-            // arrives here through e.Error.
-            SetMessage("All Files Uploaded");
+            // This handler runs only after the upload worker finishes; an exception there
+            // arrives here through e.Error and is reported instead of success.
+            SetMessage(e.Error == null ? "All Files Uploaded" : "Upload Failed");
             waitWindow.Close();
             btnLoadPreview.IsEnabled = true;
             bdrFullOverlay.Visibility = Visibility.Hidden;
+            if (e.Error != null) System.Windows.MessageBox.Show("The files could not be uploaded.\r\n\r\n" + e.Error.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Warning);
         }
 
         // Unit Settings and Control pop ups
@@ -2045,13 +2088,14 @@ namespace BrideZo
         }
         private void gifWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-            lblMessage.Text = "Gif Saved";
+            lblMessage.Text = e.Error == null ? "Gif Saved" : "Gif Not Saved";
             this.Refresh();
             // The wait window is closed here because the gif worker reports no progress of its
             // own.
             waitWindow.Close();
             bdrFullOverlay.Visibility = Visibility.Hidden;
-            System.Windows.MessageBox.Show("The animated gif has been saved to your Destination Directory.", "Save Complete", MessageBoxButton.OK, MessageBoxImage.Information);
+            if (e.Error != null) System.Windows.MessageBox.Show("The animated gif could not be saved.\r\n\r\n" + e.Error.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Warning);
+            else System.Windows.MessageBox.Show("The animated gif has been saved to your Destination Directory.", "Save Complete", MessageBoxButton.OK, MessageBoxImage.Information);
         }
 
         // About Popup
