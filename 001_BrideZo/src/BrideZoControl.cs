@@ -602,8 +602,8 @@ namespace BrideZo
 			Bitmap oriImg = null;
 			// Throws if the name has no dot, because LastIndexOf then returns -1.
 			string cleanFileName = fileName.Remove(fileName.LastIndexOf("."));
-			// Any failure while loading or writing this frame is swallowed, so one unreadable
-			// source just leaves a gap in the numbered frames.
+			// A failure while loading or writing this frame reaches the worker, which reports it
+			// instead of emitting a settings.xml that lists the missing frame.
 			try
 			{
 				if (tempMode)
@@ -645,9 +645,6 @@ namespace BrideZo
 					oriImg = (Bitmap)System.Drawing.Image.FromFile(TempSourceDirectory + "\\" + fileName);
 					CreateImage(oriImg, cleanFileName, OutputSize, count, OutputDirectory, tempMode);
 				}
-			}
-			catch
-			{
 			}
 			finally
 			{

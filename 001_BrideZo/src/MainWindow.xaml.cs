@@ -1331,10 +1331,9 @@ namespace BrideZo
             // Script errors are suppressed before navigation so the embedded browser does not show
             // error dialogs over the rotator.
             dhtmlHost.ScriptErrorsSuppressed = true;
-            // Remove(0, 3) strips the drive prefix, for example "C:\", and the rest is reached
-            // through the c$ share on the local machine. This path therefore only resolves when
-            // TempOutputDirectory is on drive C.
-            dhtmlHost.Navigate(new Uri(("file://127.0.0.1/c$/" + ZControl.TempOutputDirectory.Remove(0, 3) + "\\rotator.html")));
+            // Remove(0, 3) strips the drive prefix, for example "D:\", and the rest is reached
+            // through that drive's admin share (d$) on the local machine.
+            dhtmlHost.Navigate(new Uri(("file://127.0.0.1/" + ZControl.TempOutputDirectory[0] + "$/" + ZControl.TempOutputDirectory.Remove(0, 3) + "\\rotator.html")));
             // The browser host takes the preview image's size, so the rotator covers the same area
             // as the still preview.
             dhtmlHostHolder.Width = (int)PreviewWidth;

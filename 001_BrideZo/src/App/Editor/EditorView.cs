@@ -57,7 +57,7 @@ public partial class EditorView : UserControl
     readonly Grid _bannerHost = new() { IsHitTestVisible = true, VerticalAlignment = VerticalAlignment.Stretch };
     /// <summary>
     /// Started when a scan reaches Found; its tick sets _foundDismissed, which hides the found
-    /// banner from then on.
+    /// banner until a later scan reaches Found.
     /// </summary>
     readonly System.Windows.Threading.DispatcherTimer _foundTimer = new() { Interval = TimeSpan.FromSeconds(12) };
     /// <summary>
@@ -72,7 +72,7 @@ public partial class EditorView : UserControl
     (string Kind, string Text, int Count)? _bannerKey;
     /// <summary>
     /// Holds the content of the banner now shown, null when none. _foundDismissed is set by the
-    /// timer or by either found-banner button and is never cleared in this class.
+    /// timer or by either found-banner button and cleared when a scan reaches Found again.
     /// </summary>
     bool _foundDismissed;
 
@@ -184,9 +184,9 @@ public partial class EditorView : UserControl
         if (e.PropertyName == nameof(EditorDocument.TextScan))
         {
             // Restarting on each TextScan change measures the 12 seconds from the latest Found
-            // state; any other state cancels the countdown.
+            // state, which shows its banner again; any other state cancels the countdown.
             _foundTimer.Stop();
-            if (_doc.TextScan.State == TextScanState.Found) _foundTimer.Start();
+            if (_doc.TextScan.State == TextScanState.Found) { _foundDismissed = false; _foundTimer.Start(); }
             UpdateBanner();
         }
         else if (e.PropertyName == nameof(EditorDocument.CopiedText))
