@@ -158,7 +158,7 @@ namespace BrideZo
 
         private void ForceNumericInput(object sender, TextCompositionEventArgs e)
         {
-            e.Handled = IsTextNumeric(e.Text);
+            e.Handled = IsTextNotNumeric(e.Text);
         }
 
         private void ForceNumericPasting(object sender, DataObjectPastingEventArgs e)
@@ -166,7 +166,7 @@ namespace BrideZo
             if (e.DataObject.GetDataPresent(typeof(String)))
             {
                 String text = (String)e.DataObject.GetData(typeof(String));
-                if (IsTextNumeric(text))
+                if (IsTextNotNumeric(text))
                 {
                     e.CancelCommand();
                 }
@@ -177,7 +177,7 @@ namespace BrideZo
             }
         }
 
-        private bool IsTextNumeric(string text)
+        private bool IsTextNotNumeric(string text)
         {
             System.Text.RegularExpressions.Regex regex = new System.Text.RegularExpressions.Regex("^\\d+$");
             return !regex.IsMatch(text);

@@ -89,8 +89,8 @@ namespace BrideZo
             // These handlers sit on this window, so a key press reaches them once and they go with
             // the window. The true argument means they also receive keys already handled, such as
             // typing in a text box. F4/F5 on key down and F8/F9 on key up step frames.
-            AddHandler(Control.KeyDownEvent, new KeyEventHandler(KeyPress), true);
-            AddHandler(Control.KeyUpEvent, new KeyEventHandler(KeyPress2), true);
+            AddHandler(Control.KeyDownEvent, new KeyEventHandler(Window_KeyDown), true);
+            AddHandler(Control.KeyUpEvent, new KeyEventHandler(Window_KeyUp), true);
         }
 
         /// <summary>
@@ -282,14 +282,14 @@ namespace BrideZo
             PreUpdateFrame(-1);
         }
 
-        private void KeyPress(object sender, KeyEventArgs e)
+        private void Window_KeyDown(object sender, KeyEventArgs e)
         {
             if (e.Key == Key.F4)
                 PreUpdateFrame(-1);
             else if (e.Key == Key.F5)
                 PreUpdateFrame(1);
         }
-        private void KeyPress2(object sender, KeyEventArgs e)
+        private void Window_KeyUp(object sender, KeyEventArgs e)
         {
             if (e.Key == Key.F8)
                 PreUpdateFrame(-1);

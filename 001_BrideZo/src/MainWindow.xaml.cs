@@ -115,7 +115,7 @@ namespace BrideZo
                     waitWindow.Show();
                     ClearCrop();
 
-                    GCTEST();
+                    ReleaseMemory();
 
                     // Show the save setting button ...
                     btnSaveSettings.IsEnabled = true;
@@ -186,7 +186,7 @@ namespace BrideZo
         }
 
         // Make sure memory is released ...
-        private void GCTEST()
+        private void ReleaseMemory()
         {
             // This forces collection and waits for finalizers so bitmaps dropped from the previous
             // folder release their memory and file handles before new temp copies are written.
@@ -236,14 +236,14 @@ namespace BrideZo
                     int newY = (int)((float)bitImage.Height * sizeRatio);
 
                     // Save as temp file
-                    Bitmap oldFile = new Bitmap(newX, newY);
-                    System.Drawing.Graphics g = System.Drawing.Graphics.FromImage(oldFile);
+                    Bitmap resizedFile = new Bitmap(newX, newY);
+                    System.Drawing.Graphics g = System.Drawing.Graphics.FromImage(resizedFile);
                     g.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
                     g.DrawImage(bitImage, 0, 0, newX, newY);
                     g.Dispose();
 
-                    oldFile.Save(uri);
-                    oldFile.Dispose();
+                    resizedFile.Save(uri);
+                    resizedFile.Dispose();
                 }
                 else
                 {
@@ -833,9 +833,9 @@ namespace BrideZo
         // Force only numeric allowed in a text box
         private void ForceNumericInput(object sender, TextCompositionEventArgs e)
         {
-            // Handled = true discards the typed text. IsTextNumeric returns true when the text is
-            // not a whole number, so a keystroke gets through only when it is a digit.
-            e.Handled = IsTextNumeric(e.Text);
+            // Handled = true discards the typed text, so a keystroke gets through only when it is a
+            // digit.
+            e.Handled = IsTextNotNumeric(e.Text);
         }
         private void ForceNumericPasting(object sender, DataObjectPastingEventArgs e)
         {
@@ -844,7 +844,7 @@ namespace BrideZo
                 String text = (String)e.DataObject.GetData(typeof(String));
                 // A paste is cancelled when the text is not a whole number, or when the clipboard
                 // holds no string at all.
-                if (IsTextNumeric(text))
+                if (IsTextNotNumeric(text))
                 {
                     e.CancelCommand();
                 }
@@ -854,7 +854,7 @@ namespace BrideZo
                 e.CancelCommand();
             }
         }
-        private bool IsTextNumeric(string text)
+        private bool IsTextNotNumeric(string text)
         {
             System.Text.RegularExpressions.Regex reg = new System.Text.RegularExpressions.Regex("^-?\\d+$");
             // The pattern is anchored, so only a whole number, with an optional leading minus for
@@ -865,14 +865,14 @@ namespace BrideZo
         // Force only numeric (and negative symbol) allowed in a text box
         private void ForceNumericInputNegative(object sender, TextCompositionEventArgs e)
         {
-            e.Handled = IsTextNumericNegative(e.Text);
+            e.Handled = IsTextNotNumericNegative(e.Text);
         }
         private void ForceNumericPastingNegative(object sender, DataObjectPastingEventArgs e)
         {
             if (e.DataObject.GetDataPresent(typeof(String)))
             {
                 String text = (String)e.DataObject.GetData(typeof(String));
-                if (IsTextNumericNegative(text))
+                if (IsTextNotNumericNegative(text))
                 {
                     e.CancelCommand();
                 }
@@ -882,7 +882,7 @@ namespace BrideZo
                 e.CancelCommand();
             }
         }
-        private bool IsTextNumericNegative(string text)
+        private bool IsTextNotNumericNegative(string text)
         {
             System.Text.RegularExpressions.Regex reg = new System.Text.RegularExpressions.Regex("-|\\d+");
             // This variant also accepts text containing a minus sign.
@@ -892,14 +892,14 @@ namespace BrideZo
         // Force only valid gamma syntax
         private void ForceGammaInput(object sender, TextCompositionEventArgs e)
         {
-            e.Handled = IsGammaNumeric(e.Text);
+            e.Handled = IsGammaNotNumeric(e.Text);
         }
         private void ForceGammaPasting(object sender, DataObjectPastingEventArgs e)
         {
             if (e.DataObject.GetDataPresent(typeof(String)))
             {
                 String text = (String)e.DataObject.GetData(typeof(String));
-                if (IsGammaNumeric(text))
+                if (IsGammaNotNumeric(text))
                 {
                     e.CancelCommand();
                 }
@@ -909,7 +909,7 @@ namespace BrideZo
                 e.CancelCommand();
             }
         }
-        private bool IsGammaNumeric(string text)
+        private bool IsGammaNotNumeric(string text)
         {
             System.Text.RegularExpressions.Regex reg = new System.Text.RegularExpressions.Regex("^\\d*\\.?\\d*$");
             return !reg.IsMatch(text);
