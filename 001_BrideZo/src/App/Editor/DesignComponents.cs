@@ -17,7 +17,7 @@ using BrideZo.App.Design;
 namespace BrideZo.App.Editor;
 
 /// <summary>
-/// EC-01–09: the actual design/primitives.jsx components, rendered natively at their exact geometry.
+/// The actual design/primitives.jsx components, rendered natively at their exact geometry.
 /// </summary>
 
 /// <summary>A border that tracks hover and raises <see cref="Click"/> when a press is released over it.</summary>
@@ -190,7 +190,7 @@ internal sealed class ToolButton : ClickableBorder
     }
 }
 
-/// <summary>A 44×40 neutral utility button (EC-04/06/09): 11px corner radius, subtle shadow.</summary>
+/// <summary>A 44×40 neutral utility button: 11px corner radius, subtle shadow.</summary>
 internal sealed class IconButton : ClickableBorder
 {
     public IconButton(string icon, string help)

@@ -17,7 +17,7 @@ using SkiaSharp;
 
 namespace BrideZo.App.Editor;
 
-/// <summary>EC-27/29/31/32: shared UI primitives — tokenized, token-bound, dark-mode aware.</summary>
+/// <summary>Shared UI primitives — tokenized, token-bound, dark-mode aware.</summary>
 internal static class Ui
 {
     /// <summary>
@@ -51,7 +51,7 @@ internal static class Ui
 
     // ---- tokenized label chrome ----------------------------------------------------
 
-    /// <summary>EC-27: binds a property to a theme token (not a frozen value).</summary>
+    /// <summary>Binds a property to a theme token (not a frozen value).</summary>
     public static T WithResource<T>(this T element, DependencyProperty property, string key) where T : FrameworkElement
     {
         // A resource reference keeps following the key, unlike a copied value, and returning the
@@ -75,7 +75,7 @@ internal static class Ui
     public static TextBlock RowLabel(string text) =>
         Text(text, 13, FontWeights.Medium, brushKey: "Zc.Brush.Ink");
 
-    /// <summary>EC-32: a non-ellipsized helper line with readable contrast.</summary>
+    /// <summary>A non-ellipsized helper line with readable contrast.</summary>
     public static TextBlock Hint(string text) =>
         Text(text, 12, FontWeights.Normal, brushKey: "Zc.Brush.SecondaryInk", wrap: true);
 
@@ -123,7 +123,7 @@ internal static class Ui
     }
 
     /// <summary>Two-column row: label on the left growing, control on the right content-sized.
-    /// EC-31: the control never duplicates the row label.</summary>
+    /// The control never duplicates the row label.</summary>
     public static Grid Row(UIElement left, UIElement right)
     {
         // The star column takes all width the auto column leaves, so the label absorbs resizing
@@ -155,7 +155,7 @@ internal static class Ui
             Source = source, Mode = mode, UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged,
         });
 
-    /// <summary>An ordinary action button (state-of-record modes use pills instead — EC-35).</summary>
+    /// <summary>An ordinary action button (state-of-record modes use pills instead).</summary>
     public static Button ActionButton(string title, Action action, string styleKey = "Zc.Style.Button")
     {
         var button = new Button
