@@ -114,7 +114,7 @@ internal static class BlurRenderer
                 int xStart = XStart(j), xEnd = XEnd(j);
                 // Chunks clamped to nothing are skipped, which also keeps n from being zero.
                 if (xEnd <= xStart || yEnd <= yStart) continue;
-                long sa = 0, sr = 0, sg = 0, sb = 0;
+                long sb = 0, sg = 0, sr = 0, sa = 0;
                 for (int y = yStart; y < yEnd; y++)
                 {
                     // Each chunk is averaged over its full extent, even outside the region, so the
@@ -124,19 +124,19 @@ internal static class BlurRenderer
                     {
                         // The four bytes of each pixel are summed by position and written back to
                         // the same positions, so the source byte order is kept.
-                        sa += row[i];
-                        sr += row[i + 1];
-                        sg += row[i + 2];
-                        sb += row[i + 3];
+                        sb += row[i];
+                        sg += row[i + 1];
+                        sr += row[i + 2];
+                        sa += row[i + 3];
                     }
                 }
 
                 long n = (long)(xEnd - xStart) * (yEnd - yStart);
                 // Adding n/2 rounds half up: a sum of 5 over 2 pixels gives 3.
-                byte r = (byte)((sa + n / 2) / n);
-                byte g = (byte)((sr + n / 2) / n);
-                byte b = (byte)((sg + n / 2) / n);
-                byte aByte = (byte)((sb + n / 2) / n);
+                byte b = (byte)((sb + n / 2) / n);
+                byte g = (byte)((sg + n / 2) / n);
+                byte r = (byte)((sr + n / 2) / n);
+                byte a = (byte)((sa + n / 2) / n);
 
                 // Only the part of the chunk that lies inside the region is written.
                 int x0 = Math.Max(xStart, region.Left), x1 = Math.Min(xEnd, region.Right);
@@ -146,10 +146,10 @@ internal static class BlurRenderer
                     int di = ((y - region.Top) * cropW + (x0 - region.Left)) * 4;
                     for (int x = x0; x < x1; x++)
                     {
-                        output[di] = r;
+                        output[di] = b;
                         output[di + 1] = g;
-                        output[di + 2] = b;
-                        output[di + 3] = aByte;
+                        output[di + 2] = r;
+                        output[di + 3] = a;
                         di += 4;
                     }
                 }

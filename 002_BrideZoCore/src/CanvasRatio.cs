@@ -53,28 +53,26 @@ public abstract record CanvasRatio {
         var pixel = PixelSize is not null;
         if (currentRatio < ratio) {
             // 너비가 좁다 — 높이에 비율을 곱한 너비로 늘리고 좌우로 절반씩 넓힌다.
-            var newHeight = pixel
+            var newWidth = pixel
                 ? baseRect.Height * ratio
                 : Math.Ceiling(baseRect.Height * ratio);
-            // Here newHeight holds the new width and newWidth the shift to the left. For a 100 by
-            // 100 base and Fixed(16, 9), ceil(177.78) gives 178 and the shift is 39, so each side
-            // grows by 39.
-            var newWidth = pixel
-                ? (newHeight - baseRect.Width) / 2
-                : Math.Floor((newHeight - baseRect.Width) / 2);
+            // For a 100 by 100 base and Fixed(16, 9), ceil(177.78) gives 178 and the shift to the
+            // left is 39, so each side grows by 39.
+            var leftShift = pixel
+                ? (newWidth - baseRect.Width) / 2
+                : Math.Floor((newWidth - baseRect.Width) / 2);
             // Height and MinY are kept, and only the horizontal span changes. When the growth is
             // odd, the floored shift puts the extra unit on the right.
-            return new RectD(baseRect.MinX - newWidth, baseRect.MinY, newHeight, baseRect.Height);
+            return new RectD(baseRect.MinX - leftShift, baseRect.MinY, newWidth, baseRect.Height);
         }
         // 높이가 작다 — 너비를 비율로 나눈 높이로 늘리고 위아래로 절반씩 넓힌다.
-        var newWidthShort = pixel ? baseRect.Width / ratio : Math.Ceiling(baseRect.Width / ratio);
-        // Here newWidthShort holds the new height and newHeightShort the upward shift. For a 200
-        // by 100 base and Fixed(1, 1), the new height is 200 and the shift is 50.
-        var newHeightShort = pixel
-            ? (newWidthShort - baseRect.Height) / 2
-            : Math.Floor((newWidthShort - baseRect.Height) / 2);
+        var newHeight = pixel ? baseRect.Width / ratio : Math.Ceiling(baseRect.Width / ratio);
+        // For a 200 by 100 base and Fixed(1, 1), the new height is 200 and the upward shift is 50.
+        var upShift = pixel
+            ? (newHeight - baseRect.Height) / 2
+            : Math.Floor((newHeight - baseRect.Height) / 2);
         // Width and MinX are kept, and any odd extra unit goes below.
-        return new RectD(baseRect.MinX, baseRect.MinY - newHeightShort, baseRect.Width, newWidthShort);
+        return new RectD(baseRect.MinX, baseRect.MinY - upShift, baseRect.Width, newHeight);
     }
 
     /// <summary>
