@@ -268,11 +268,11 @@ public static class Renderer
         using var headPath = PolygonPath(shape.Head);
         // Both passes drawn as one group behind a single shadow filter = a shadow of the
         // combined shape.
-        float silverLine = (float)Math.Max(1, a.LineWidth * 0.5);
+        float shadowOffset = (float)Math.Max(1, a.LineWidth * 0.5);
         // For LineWidth 4 the shadow is offset down by 2 with a blur sigma of 4.4 / 2 = 2.2; thin
         // lines are held at least 1 and 2.
         double sw = Math.Max(2, a.LineWidth * 1.1);
-        using var shadow = SKImageFilter.CreateDropShadow(0, silverLine, (float)(sw / 2), (float)(sw / 2), new SKColor(0, 0, 0, (byte)Math.Round(0.32 * 255)));
+        using var shadow = SKImageFilter.CreateDropShadow(0, shadowOffset, (float)(sw / 2), (float)(sw / 2), new SKColor(0, 0, 0, (byte)Math.Round(0.32 * 255)));
         using var shadowPaint = new SKPaint { ImageFilter = shadow };
         canvas.SaveLayer(shadowPaint);
         // The outline paints each polygon filled and stroked at twice OutlineWidth before the main
@@ -339,7 +339,7 @@ public static class Renderer
         if (clusters.Count == 0 || rect.Width <= 0 || rect.Height <= 0) return;
         // The scale fits a row of 200-unit cells: two clusters in a 100×80 rect give min(100/400,
         // 80/200) = 0.25.
-        double scale = Math.Min(rect.Width / (200.0 * clusters.Count), rect.Height / 200.0);
+        double scale = Math.Min(rect.Width / (EmojiRendering.ReferenceSize * clusters.Count), rect.Height / EmojiRendering.ReferenceSize);
         canvas.Save();
         canvas.Translate((float)rect.MidX, (float)rect.MidY);
         canvas.Scale((float)scale);
@@ -350,13 +350,13 @@ public static class Renderer
             if (c.Width <= 0 || c.Height <= 0) continue;
             // Clusters wider or taller than their cell shrink to fit, but small ones are never
             // enlarged.
-            double f = Math.Min(1, Math.Min(200.0 / c.Width, 200.0 / c.Height));
+            double f = Math.Min(1, Math.Min(EmojiRendering.ReferenceSize / c.Width, EmojiRendering.ReferenceSize / c.Height));
             canvas.Save();
             // Cells are centred on the rect's centre: with two clusters the offsets are -100 and
             // +100 before scaling.
-            canvas.Translate((float)((i - (clusters.Count - 1) / 2.0) * 200.0), 0);
+            canvas.Translate((float)((i - (clusters.Count - 1) / 2.0) * EmojiRendering.ReferenceSize), 0);
             canvas.Scale((float)f);
-            using var font = TextLayout.MakeFont(c.Typeface, 200.0);
+            using var font = TextLayout.MakeFont(c.Typeface, EmojiRendering.ReferenceSize);
             // Drawing at the negated cluster centre puts that centre on the cell's centre.
             canvas.DrawText(c.Text, (float)-c.CenterX, (float)-c.CenterY, SKTextAlign.Left, font, paint);
             canvas.Restore();
