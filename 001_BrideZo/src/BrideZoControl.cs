@@ -683,24 +683,17 @@ namespace BrideZo
 				DeleteObject(preHandle);
 
 				float scale = 1;
-				int maxWidth = 0;
 				if (MainImage.IsLandscape)
 				{
 					// Scaling uses width only, to 299 or 199 pixels, so a tall crop can come out
 					// taller than the 300 or 200 box.
-					scale = (float)((float)(300 - 1) / cPreImg.Width); // Scaling to fit 300 x 300
-					maxWidth = 299;
+					scale = (float)((300 - 1) / cPreImg.Width); // Scaling to fit 300 x 300
 				}
 				else
 				{
-					scale = (float)((float)(200 - 1) / cPreImg.Width); // Scaling to fit 200 x 200
-					maxWidth = 199;
+					scale = (float)((200 - 1) / cPreImg.Width); // Scaling to fit 200 x 200
 				}
 
-				// scaledWidth and scaledHeight are computed but the encoder uses tPreImg, whose
-				// size comes from the ScaleTransform alone.
-				int scaledWidth = Math.Min((int)Math.Ceiling(cPreImg.Width * scale), maxWidth);
-				int scaledHeight = (int)Math.Ceiling(cPreImg.Height * scale);
 				TransformedBitmap tPreImg = new TransformedBitmap(cPreImg, new ScaleTransform(scale, scale));
 
 				FileStream stream = new FileStream(thumbDir + "\\Preview.jpg", FileMode.Create);
@@ -782,7 +775,7 @@ namespace BrideZo
 			// placed three quarters of the way down the free vertical space, at alpha 80 of 255.
 			if (!string.IsNullOrWhiteSpace(Watermark))
 			{
-				Graphics G = Graphics.FromImage(imageToMark);
+				Graphics g = Graphics.FromImage(imageToMark);
 				Font font = null;
 				Brush brush = null;
 				
@@ -792,9 +785,9 @@ namespace BrideZo
 					  GraphicsUnit.Point, ((byte)(0)));
 				   brush = new SolidBrush(Color.FromArgb(80, Color.White));
 
-				   SizeF stringSize = G.MeasureString(Watermark, font);
+				   SizeF stringSize = g.MeasureString(Watermark, font);
 	   
-				   G.DrawString(Watermark, font, brush,
+				   g.DrawString(Watermark, font, brush,
 					  new PointF((imageToMark.Width - stringSize.Width) / 2,
 					  (imageToMark.Height - stringSize.Height) * 3 / 4));    
 				}
@@ -804,7 +797,7 @@ namespace BrideZo
 				{
 				   if (brush != null) brush.Dispose();
 				   if (font != null) font.Dispose();
-				   if (G != null) G.Dispose();
+				   if (g != null) g.Dispose();
 				}
 			}
 		}

@@ -125,9 +125,9 @@ namespace BrideZo
             {
                 // XmlSerializer writes the public read/write properties. The constants are static
                 // and are not written.
-                System.Xml.Serialization.XmlSerializer m_x = new System.Xml.Serialization.XmlSerializer(typeof(FtpSettings));
+                System.Xml.Serialization.XmlSerializer xmlSerializer = new System.Xml.Serialization.XmlSerializer(typeof(FtpSettings));
 
-                m_x.Serialize(sw, this);
+                xmlSerializer.Serialize(sw, this);
             }
             finally
             {
@@ -156,9 +156,9 @@ namespace BrideZo
                         // finally still closes the reader.
                         try
                         {
-                            System.Xml.Serialization.XmlSerializer m_x = new System.Xml.Serialization.XmlSerializer(typeof(FtpSettings));
+                            System.Xml.Serialization.XmlSerializer xmlSerializer = new System.Xml.Serialization.XmlSerializer(typeof(FtpSettings));
 
-                            FtpSettings ft = (FtpSettings)m_x.Deserialize(sw);
+                            FtpSettings ft = (FtpSettings)xmlSerializer.Deserialize(sw);
 
                             return ft;
                         }

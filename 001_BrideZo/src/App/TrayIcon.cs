@@ -161,7 +161,7 @@ public sealed class TrayIcon : IDisposable
 
     private static System.Drawing.Icon LoadIcon(out nint handle)
     {
-        var decoder0 = BitmapDecoder.Create(
+        var decoder = BitmapDecoder.Create(
             new Uri("pack://application:,,,/Assets/AppIcon.ico"),
             BitmapCreateOptions.None,
             BitmapCacheOption.OnLoad);
@@ -170,8 +170,8 @@ public sealed class TrayIcon : IDisposable
         // to the widest one.
         var target = SystemInformation.SmallIconSize.Width;
         var frame =
-            decoder0.Frames.Where(f => f.PixelWidth >= target).OrderBy(f => f.PixelWidth).FirstOrDefault()
-            ?? decoder0.Frames.OrderByDescending(f => f.PixelWidth).First();
+            decoder.Frames.Where(f => f.PixelWidth >= target).OrderBy(f => f.PixelWidth).FirstOrDefault()
+            ?? decoder.Frames.OrderByDescending(f => f.PixelWidth).First();
         var png = new PngBitmapEncoder();
         png.Frames.Add(frame);
         using var stream = new MemoryStream();
