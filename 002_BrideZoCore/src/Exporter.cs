@@ -17,7 +17,7 @@ public static class Exporter
         if (image.Width <= 0 || image.Height <= 0) return null;
         // A zero or negative scale falls back to 1, so the density is never zero; a scale of 2
         // gives 192 dpi.
-        var dpi = 96.0 * (pixelScale > 0 ? pixelScale : 1);
+        var dpi = ImageLoading.BaseDpi * (pixelScale > 0 ? pixelScale : 1);
         return format.IsJpeg ? EncodeJpeg(image, format.JpegQuality, dpi) : EncodePng(image, dpi);
     }
 
