@@ -440,7 +440,7 @@ public partial class InspectorView
             p.Label, Math.Abs(_doc.Style.ArrowBend - p.Bend) < 0.01,
             () => _doc.Style = _doc.Style with { ArrowBend = p.Bend })).ToList());
 
-        const double limit = 1.2;
+        const double limit = Annotation.ArrowBendLimit;
         // The slider shows the bend as a percentage of 1.2. A slider value of 25 stores 0.3, which
         // matches the right-curve preset, and the full range -100…100 maps to -1.2…1.2.
         var bend = BoundFactory.Double(() => _doc.Style.ArrowBend / limit * 100,
