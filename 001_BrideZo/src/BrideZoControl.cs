@@ -889,6 +889,17 @@ namespace BrideZo
 			EmitDHTMLSettings(tempMode);
 		}
 
+		/// <summary>
+		/// Orders the images as frames: from the start image to the end, then the ones before it.
+		/// With 10 images and image 4 as the start, the frames come from images 4..10 followed by
+		/// 1..3. Without the start image among them, the images keep their order.
+		/// </summary>
+		internal List<ImageHolder> InFrameOrder(List<ImageHolder> images)
+		{
+			int start = images.IndexOf(MainImage);
+			return start > 0 ? images.Skip(start).Concat(images.Take(start)).ToList() : images;
+		}
+
 		internal void EmitDHTMLSettings(bool tempMode)
 		{
 			StringBuilder xmlSetting = new StringBuilder();
@@ -1025,35 +1036,29 @@ namespace BrideZo
 			xmlSetting.AppendLine("<imagesPath>images/</imagesPath>");
 			xmlSetting.AppendLine("<images>");
 
-			// Numbering counts only selected images, so it stays 01, 02, ... with no gaps. The
-			// workers write the frames from the start image on, then the ones before it, so the
-			// numbers follow that order and each image's hotspots land on its own frame.
-			List<ImageHolder> selected = Images.Where(i => i.IsSelected).ToList();
-			int start = selected.IndexOf(MainImage);
-			if (start > 0) selected = selected.Skip(start).Concat(selected.Take(start)).ToList();
+			// Numbering counts only selected images, so it stays 01, 02, ... with no gaps. It
+			// follows the workers' frame order, so each image's hotspots land on its own frame.
 			int imageCounter = 1;
-			foreach (ImageHolder image in selected)
+			foreach (ImageHolder image in InFrameOrder(Images.Where(i => i.IsSelected).ToList()))
 			{
+				xmlSetting.AppendLine(("<image src=\"" + imageCounter.ToString("D2") + ".jpg\" >"));
+				if (HotspotsConfigured)
 				{
-					xmlSetting.AppendLine(("<image src=\"" + imageCounter.ToString("D2") + ".jpg\" >"));
-					if (HotspotsConfigured)
+					foreach (HotspotInfo hotspot in image.hsFrameInfo.Hotspots)
 					{
-						foreach (HotspotInfo hotspot in image.hsFrameInfo.Hotspots)
+						if (hotspot.Enabled)
 						{
-							if (hotspot.Enabled)
-							{
-								xmlSetting.AppendLine("<hotspot>");
-								xmlSetting.AppendLine("<button_id>1</button_id>");
-								xmlSetting.AppendLine("<x>" + hotspot.X.ToString() + "</x>");
-								xmlSetting.AppendLine("<y>" + hotspot.Y.ToString() + "</y>");
-								xmlSetting.AppendLine("<tooltip>" + System.Security.SecurityElement.Escape(hotspot.HotspotText) + "</tooltip>");
-								xmlSetting.AppendLine("</hotspot>");
-							}
+							xmlSetting.AppendLine("<hotspot>");
+							xmlSetting.AppendLine("<button_id>1</button_id>");
+							xmlSetting.AppendLine("<x>" + hotspot.X.ToString() + "</x>");
+							xmlSetting.AppendLine("<y>" + hotspot.Y.ToString() + "</y>");
+							xmlSetting.AppendLine("<tooltip>" + System.Security.SecurityElement.Escape(hotspot.HotspotText) + "</tooltip>");
+							xmlSetting.AppendLine("</hotspot>");
 						}
 					}
-					xmlSetting.AppendLine("</image>");
-					imageCounter++;
 				}
+				xmlSetting.AppendLine("</image>");
+				imageCounter++;
 			}
 			xmlSetting.AppendLine("</images>");
 			xmlSetting.AppendLine("</ProductViewer>");

@@ -1102,48 +1102,11 @@ namespace BrideZo
             int i = 1;
             List<ImageHolder> imageList = (List<ImageHolder>)e.Argument;
 
-            // Reorder the images based on the start image ...
-            List<ImageHolder> reorderList = new List<ImageHolder>();
-            List<ImageHolder> excludeList = new List<ImageHolder>();
-            bool reorder = false;
-            // The selected images are split into two lists. reorderList runs from the start image
-            // to the end; excludeList holds the images before it. Processing runs reorderList and
-            // then excludeList, so with 10 images and image 4 as the start, the output frames are
-            // numbered from images 4..10 followed by 1..3. If MainImage is not among the selected
-            // images, every image lands in excludeList and keeps its original order.
-            foreach (ImageHolder image in imageList)
-            {
-                if (reorder)
-                {
-                    reorderList.Add(image);
-                }
-                else
-                {
-                    if (ZControl.MainImage == image)
-                    {
-                        reorder = true;
-                        reorderList.Add(image);
-                    }
-                    else
-                    {
-                        excludeList.Add(image);
-                    }
-                }
-            }
-
             // Create thumbnail first to get width and height set ...
             ZControl.GenerateThumbnail(ZControl.MainImage.Name, false);
 
-            // Now go through process ..
-            foreach (ImageHolder item in reorderList)
-            {
-                // The frame number i continues across both loops, so numbering stays contiguous
-                // from 1 to the number of selected images.
-                ZControl.GenerateResizedImage(item.Name, i, false);
-                worker.ReportProgress(i);
-                i++;
-            }
-            foreach (ImageHolder item in excludeList)
+            // Now go through process; the frames are numbered 1 up in frame order ..
+            foreach (ImageHolder item in ZControl.InFrameOrder(imageList))
             {
                 ZControl.GenerateResizedImage(item.Name, i, false);
                 worker.ReportProgress(i);
@@ -1252,41 +1215,11 @@ namespace BrideZo
             int i = 1;
             List<ImageHolder> imageList = (List<ImageHolder>)e.Argument;
 
-            // Reorder the images based on the start image ...
-            List<ImageHolder> reorderList = new List<ImageHolder>();
-            List<ImageHolder> excludeList = new List<ImageHolder>();
-            bool reorder = false;
-            foreach (ImageHolder image in imageList)
-            {
-                if (reorder)
-                {
-                    reorderList.Add(image);
-                }
-                else
-                {
-                    if (ZControl.MainImage == image)
-                    {
-                        reorder = true;
-                        reorderList.Add(image);
-                    }
-                    else
-                    {
-                        excludeList.Add(image);
-                    }
-                }
-            }
-
             // Create thumbnail first to get width and height set ...
             ZControl.GenerateThumbnail(ZControl.MainImage.Name, true);
 
-            // Now go through process ..
-            foreach (ImageHolder item in reorderList)
-            {
-                ZControl.GenerateResizedImage(item.Name, i, true);
-                worker.ReportProgress(i);
-                i++;
-            }
-            foreach (ImageHolder item in excludeList)
+            // Now go through process; the frames are numbered 1 up in frame order ..
+            foreach (ImageHolder item in ZControl.InFrameOrder(imageList))
             {
                 ZControl.GenerateResizedImage(item.Name, i, true);
                 worker.ReportProgress(i);
@@ -2041,41 +1974,11 @@ namespace BrideZo
             int i = 1;
             List<ImageHolder> imageList = (List<ImageHolder>)e.Argument;
 
-            // Reorder the images based on the start image ...
-            List<ImageHolder> reorderList = new List<ImageHolder>();
-            List<ImageHolder> excludeList = new List<ImageHolder>();
-            bool reorder = false;
-            foreach (ImageHolder image in imageList)
-            {
-                if (reorder)
-                {
-                    reorderList.Add(image);
-                }
-                else
-                {
-                    if (ZControl.MainImage == image)
-                    {
-                        reorder = true;
-                        reorderList.Add(image);
-                    }
-                    else
-                    {
-                        excludeList.Add(image);
-                    }
-                }
-            }
-
             // Create thumbnail first to get width and height set ...
             ZControl.GenerateThumbnail(ZControl.MainImage.Name, true);
 
-            // Now go through process ..
-            foreach (ImageHolder item in reorderList)
-            {
-                ZControl.GenerateResizedImage(item.Name, i, true);
-                worker.ReportProgress(i);
-                i++;
-            }
-            foreach (ImageHolder item in excludeList)
+            // Now go through process; the frames are numbered 1 up in frame order ..
+            foreach (ImageHolder item in ZControl.InFrameOrder(imageList))
             {
                 ZControl.GenerateResizedImage(item.Name, i, true);
                 worker.ReportProgress(i);
